@@ -1,0 +1,14 @@
+using WELSATRO.Analysis.Common.Math.Matrix;
+
+namespace WELSATRO.Analysis.Common.Math.Operations {
+
+    public interface IMatrixAccumulateOperation<T> {
+
+        /// <summary>
+        /// Adds base, multiplied by scaleFactor, into target.
+        /// </summary>
+        void Invoke(IMatrix<T> @base, IMatrix<T> target, double scaleFactor);
+
+    }
+
+}

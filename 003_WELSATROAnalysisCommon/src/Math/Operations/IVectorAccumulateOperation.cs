@@ -1,0 +1,13 @@
+using WELSATRO.Analysis.Common.Math.Vector;
+
+namespace WELSATRO.Analysis.Common.Math.Operations {
+    public interface IVectorAccumulateOperation<T> {
+
+        /// <summary>
+        /// Adds base, multiplied by scaleFactor, into target.
+        /// </summary>
+        void Invoke(IVector<T> @base, IVector<T> target, double scaleFactor);
+
+    }
+
+}

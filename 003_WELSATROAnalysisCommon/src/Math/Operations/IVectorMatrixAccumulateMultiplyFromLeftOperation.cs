@@ -1,0 +1,16 @@
+using WELSATRO.Analysis.Common.Math.Matrix;
+using WELSATRO.Analysis.Common.Math.Vector;
+
+namespace WELSATRO.Analysis.Common.Math.Operations {
+
+    public interface IVectorMatrixAccumulateMultiplyFromLeftOperation<T> {
+
+        /// <summary>
+        /// Multiplies operand from the left by base and adds the result, multiplied by scaleFactor,
+        /// into target.
+        /// </summary>
+        void Invoke(IMatrix<T> @base, IVector<T> operand, IVector<T> target, double scaleFactor);
+
+    }
+
+}
