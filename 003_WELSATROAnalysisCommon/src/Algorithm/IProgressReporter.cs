@@ -2,13 +2,30 @@ namespace WELSATRO.Analysis.Common.Algorithm {
 
     /// <summary>
     /// The levels run from least to most severe, so a log level works as a minimum threshold.
+    /// The names after Error are the other names callers use, each for the level it plays.
     /// </summary>
     public enum ReportMessageLevel {
         Trace,
         Debug,
         Info,
         Warning,
-        Error
+        Error,
+
+        FrequentDiagnostics = Trace,
+        Detailed = Debug,
+        Details = Debug,
+        Diagnostic = Debug,
+        Diagnostics = Debug,
+        FineInformation = Debug,
+        Common = Info,
+        Information = Info,
+        INFO = Info,
+        Metrics = Info,
+        Primary = Info,
+        Progress = Info,
+        Status = Info,
+        Summary = Info,
+        Failure = Error
     }
 
     /// <summary>

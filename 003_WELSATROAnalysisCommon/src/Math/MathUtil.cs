@@ -33,7 +33,7 @@ namespace WELSATRO.Analysis.Common.Math
         }
 
         // Computes the prefix sum of the given array
-        internal static long[] PrefixSum(long[] values)
+        internal static long[] PrefixSum(this long[] values)
         {
             // Inclusive prefix sum: [3, 2, 4] gives [3, 5, 9], the exclusive end of each block. An
             // empty input gives an empty array.
@@ -111,7 +111,7 @@ namespace WELSATRO.Analysis.Common.Math
         /// <summary>
         /// Adds a final block to a split of length totalLength
         /// </summary>
-        internal static long[] WeakSplitLengths(long[] splitLengths, long totalLength)
+        internal static long[] WeakSplitLengths(this long[] splitLengths, long totalLength)
         {
             if( splitLengths == null )
             {

@@ -4,7 +4,6 @@ using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
 using WELSATRO.Analysis.Markovian.Steadystate;
-using ZetaModelChecker.TemporalLogics.BCSL.Core;
 
 namespace WELSATRO.Analysis.Markovian.Decomposition
 {
@@ -62,11 +61,11 @@ namespace WELSATRO.Analysis.Markovian.Decomposition
             }
 
             ProgressReporter.ReportMessage(ReportMessageLevel.Debug, "Doolittle LU decomposition completed.");
-            UMatrix = Matrix.GetPartial(PartialMask.DiagonalAndUpperTriangle);
+            UMatrix = Matrix.GetPartial(PartialMask.UpperTriangular);
             // The implicit unit diagonal is added back, because the diagonal stored in the matrix
             // belongs to U.
             LMatrix = Matrices.LinearCombination(Matrix.Rows, Matrix.Columns, new[] { Matrices.WithWeight(
-                Matrix.GetPartial(PartialMask.StrictLowerTriangle), 1.0), Matrices.WithWeight(Matrices.Identity<double>(Matrix.Rows), 1.0) });
+                Matrix.GetPartial(PartialMask.StrictLowerTriangular), 1.0), Matrices.WithWeight(Matrices.Identity<double>(Matrix.Rows), 1.0) });
         }
       
         private void ComputeCrout()
@@ -102,11 +101,11 @@ namespace WELSATRO.Analysis.Markovian.Decomposition
                 }
             }
             ProgressReporter.ReportMessage(ReportMessageLevel.Debug, "Crout LU decomposition completed.");
-            LMatrix = Matrix.GetPartial(PartialMask.DiagonalAndLowerTriangle);
+            LMatrix = Matrix.GetPartial(PartialMask.LowerTriangular);
             // The unit diagonal of U is implicit in the stored entries, so an identity matrix is
             // added to U.
             UMatrix = Matrices.LinearCombination(Matrix.Rows, Matrix.Columns, new[] { Matrices.WithWeight(Matrix.GetPartial(
-                PartialMask.StrictUpperTriangle), 1.0), Matrices.WithWeight(Matrices.Identity<double>(Matrix.Rows), 1.0) });
+                PartialMask.StrictUpperTriangular), 1.0), Matrices.WithWeight(Matrices.Identity<double>(Matrix.Rows), 1.0) });
         }
 
         protected override void DoExecute()

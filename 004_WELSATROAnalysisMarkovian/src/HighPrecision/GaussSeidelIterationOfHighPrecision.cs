@@ -70,7 +70,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
             IVector<EFloat> diagonal = Matrix.GetDiagonal();
             // The diagonal is removed from the product matrix, so the scalar product covers only
             // the other entries.
-            var axMatrix = Matrix.GetPartial(PartialMask.StrictlyLowerPart | PartialMask.StrictlyUpperPart);
+            var axMatrix = Matrix.GetPartial(PartialMask.OffDiagonal);
 
             long iteration = 0;
             EFloat residualSum;
@@ -81,7 +81,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 for (long i = 0; i < ResultVector.Length; ++i)
                 {
                     EFloat oldValue = this.ResultVector[i];
-                    EFloat scalarProduct = vmsp(axMatrix, ResultVector, i);
+                    EFloat scalarProduct = vmsp.Invoke(axMatrix, ResultVector, i);
                     // The relaxed update is x_i = w (b_i - sum) / a_ii + (1 - w) x_i. With w = 1
                     // this is plain Gauss-Seidel.
                     EFloat e1 = Relaxation.Multiply(

@@ -71,7 +71,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 			var diagonal = Matrix.GetDiagonal();
 			// The product with the off-diagonal part uses the whole old vector, so each sweep uses
 			// only old values even though entries are overwritten in place.
-			var nondiagonal = Matrix.GetPartial(PartialMask.UpperTriangle | PartialMask.LowerTriangle);
+			var nondiagonal = Matrix.GetPartial(PartialMask.OffDiagonal);
 			using (var bufferProvider = BufferProviderFactory.Make())
 			{
 				var errBuffer = bufferProvider.GetCompatibleVector(InitialGuess);

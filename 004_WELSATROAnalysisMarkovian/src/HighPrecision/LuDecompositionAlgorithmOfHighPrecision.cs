@@ -89,11 +89,11 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 "Doolittle LU decomposition completed.");
 
             // The unit diagonal of L is not stored, so it is added back as an identity matrix.
-            UMatrix = Matrix.GetPartial(PartialMask.UpperTriangle);
+            UMatrix = Matrix.GetPartial(PartialMask.UpperTriangular);
             LMatrix = Matrices.LinearCombination(
                 Matrix.Rows,
                 Matrix.Columns,
-                Matrices.WithWeight(Matrix.GetPartial(PartialMask.LowerTriangleStrict), 1),
+                Matrices.WithWeight(Matrix.GetPartial(PartialMask.StrictLowerTriangular), 1),
                 Matrices.WithWeight(Matrices.Identity<EFloat>(Matrix.Rows), 1));
         }
 
@@ -155,11 +155,11 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 ReportMessageLevel.FrequentDiagnostics,
                 "Crout LU decomposition completed.");
 
-            LMatrix = Matrix.GetPartial(PartialMask.LowerTriangle);
+            LMatrix = Matrix.GetPartial(PartialMask.LowerTriangular);
             UMatrix = Matrices.LinearCombination(
                 Matrix.Rows,
                 Matrix.Columns,
-                Matrices.WithWeight(Matrix.GetPartial(PartialMask.UpperTriangleStrict), 1),
+                Matrices.WithWeight(Matrix.GetPartial(PartialMask.StrictUpperTriangular), 1),
                 Matrices.WithWeight(Matrices.Identity<EFloat>(Matrix.Rows), 1));
         }
 

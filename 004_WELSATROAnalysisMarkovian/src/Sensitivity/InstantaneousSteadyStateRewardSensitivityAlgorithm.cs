@@ -1,11 +1,9 @@
-using WELSATRO.Analysis.Markovian.Extensions;
 using WELSATRO.Analysis.Common.Algorithm;
 using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.Common.Factory;
 using WELSATRO.Analysis.Common.Math;
 using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
-using WELSATRO.Analysis.Markovian.Equations;
 using WELSATRO.Analysis.Markovian.Exceptions;
 using System;
 

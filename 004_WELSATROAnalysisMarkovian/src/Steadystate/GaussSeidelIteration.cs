@@ -32,14 +32,14 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
             var diagonal = this.Matrix.GetDiagonal();
             // The matrix off the diagonal is read column by column, so entries already updated in
             // this sweep are used straight away.
-            var offDiagonal = this.Matrix.GetPartial(PartialMask.PositiveTriangle);
+            var offDiagonal = this.Matrix.GetPartial(PartialMask.OffDiagonal);
 
             long iteration = 0;
             while (true) {
                 var residualNorm = 0.0;
                 for (long i = 0; i < this.ResultVector.Length; i++) {
                     var residual = this.ResultVector[i];
-                    var scalarProduct = offDiagonal.ScalarProductWithVectorColumn(this.ResultVector, i);
+                    var scalarProduct = offDiagonal.ScalarProductWithColumn(i, this.ResultVector);
                     // Blends the Gauss-Seidel value with the old value. A zero diagonal entry
                     // divides by zero here.
                     var value = this.Relaxation * (this.RightVector[i] - scalarProduct) / diagonal[i] + (1 - this.Relaxation) * residual;

@@ -80,7 +80,7 @@ namespace WELSATRO.Analysis.Markovian.Steadystate
             IVector<double> diagonal = Matrix.GetDiagonal();
             // Only the off-diagonal part is multiplied. The diagonal enters separately as the
             // divisor in the update.
-            IMatrix<double> strictTriangle = Matrix.GetPartial(PartialMask.StrictUpperAndLowerTriangle);
+            IMatrix<double> strictTriangle = Matrix.GetPartial(PartialMask.OffDiagonal);
 
             using (IBufferProvider bufferProvider = BufferProviderFactory.Make())
             {

@@ -1,5 +1,4 @@
 using System;
-using WELSATRO.Analysis.Common.IntermediateState;
 
 namespace WELSATRO.Analysis.Common.Algorithm.Metadata
 {

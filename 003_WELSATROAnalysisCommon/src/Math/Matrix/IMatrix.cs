@@ -1,10 +1,11 @@
 namespace WELSATRO.Analysis.Common.Math.Matrix {
+    using WELSATRO.Analysis.Common.Math.Operations.Marker;
     using WELSATRO.Analysis.Common.Math.Vector;
 
     /// <summary>
     /// Interface for working with matrices
     /// </summary>
-    public interface IMatrix<T> {
+    public interface IMatrix<T> : IOperable<T> {
 
         #region Properties
 

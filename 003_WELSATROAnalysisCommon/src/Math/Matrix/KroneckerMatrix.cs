@@ -11,7 +11,7 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
     /// <summary>
     ///     Kronecker matrix
     /// </summary>
-    internal abstract class KroneckerMatrix<T> : AbstractMatrix<T>, IKroneckerMatrix<T>
+    internal abstract class KroneckerMatrix<T> : AbstractMatrix<T>, IKroneckerMatrix<T>, IList<IMatrix<T>>
     {
         #region Fields
 

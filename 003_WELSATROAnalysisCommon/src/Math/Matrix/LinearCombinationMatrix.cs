@@ -12,7 +12,7 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
     /// Represents a sum of weighted terms that all share this matrix's size, checked on
     /// construction and on every insert or replace through the list interface.
     /// </summary>
-    internal abstract class LinearCombinationMatrix<T> : AbstractMatrix<T>, ILinearCombinationMatrix<T>
+    internal abstract class LinearCombinationMatrix<T> : AbstractMatrix<T>, ILinearCombinationMatrix<T>, IList<IWeightedMatrix<T>>
     {
         private readonly long rows;
         private readonly long columns;

@@ -8,7 +8,6 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
 
     using ZetaModelChecker.TemporalLogics.Arithmetic;
     using ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree;
-    using ZetaModelChecker.TemporalLogics.Arithmetic.Solving.ConstraintSolving;
     using ZetaModelChecker.TemporalLogics.Common.ExpressionTree;
 
     internal class LinearCombinationMatrixOfExpression : LinearCombinationMatrix<Expression>

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WELSATRO.Analysis.Common.Math.Arithmetic;
-using WELSATRO.Analysis.Common.Math.Arithmetic.MatrixSolver.Kronecker;
 using WELSATRO.Analysis.Common.Math.Operations;
 using WELSATRO.Analysis.Common.Math.Operations.Marker;
 using WELSATRO.Analysis.Common.Math.Vector;
@@ -159,6 +157,11 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
             return LinearCombination(rows, columns, matrices, OperationContext.Default);
         }
 
+        public static ILinearCombinationMatrix<T> LinearCombination<T>(long rows, long columns, params IWeightedMatrix<T>[] matrices)
+        {
+            return LinearCombination(rows, columns, matrices, OperationContext.Default);
+        }
+
         /// <summary>
         /// Dispatches on T at run time; the casts through object are needed because a generic T
         /// cannot be cast directly to a concrete type.
@@ -236,7 +239,7 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
         {
             if (typeof(T) == typeof(double))
             {
-                return (IDisposeableSparseMatrix<T>)(object)new NativeSparseMatrixOfDouble(OperationContext.Default, rows, columns);
+                return (IDisposeableSparseMatrix<T>)(object)new DisposableSparseMatrix<double>(OperationContext.Default, rows, columns);
             }
             throw new NotSupportedException();
         }

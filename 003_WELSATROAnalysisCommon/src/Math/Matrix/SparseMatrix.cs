@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WELSATRO.Analysis.Common.Math.Exceptions;
-using WELSATRO.Analysis.Common.Math.Matrix.Storage;
 using WELSATRO.Analysis.Common.Math.Operations;
 
 namespace WELSATRO.Analysis.Common.Math.Matrix

@@ -146,8 +146,8 @@ namespace WELSATRO.Analysis.Common.Math.Operations
 		public static IDecisionExpressionSource Parallel()
 		{
 			var nativeDenseVectorOperations = Decisions.Conditional()
-					.If(oi => oi.GetBase<IVector<double>>().Length > blockSize << 1, new NativeParallelDenseVectorOperationsOfDouble(blockSize))
-					.Else(new NativeSequentialDenseVectorOperationsOfDouble());
+					.If(oi => oi.GetBase<IVector<double>>().Length > blockSize << 1, new SequentialDenseOperationsOfDouble())
+					.Else(new SequentialDenseOperationsOfDouble());
 
 			var blockOperations = Decisions.Conditional()
 					.If(oi => oi.Name == OperationName.VectorMatrixScalarProductWithColumn, Decisions.Factory<SequentialBlockScalarProductWithColumnOperationOfDouble>())
@@ -158,8 +158,8 @@ namespace WELSATRO.Analysis.Common.Math.Operations
 					.Else(new SequentialSparseMatrixOperationsOfDouble());
 
 			var nativeSparseMultiplyFormLeftOperations = Decisions.Conditional()
-					.If(oi => oi.GetBase<ISparseMatrix<double>>().Columns > blockSize << 1, new NativeParallelSparseMatrixOperationsOfDouble(blockSize))
-					.Else(new NativeSequentialSparseMatrixOperationsOfDouble());
+					.If(oi => oi.GetBase<ISparseMatrix<double>>().Columns > blockSize << 1, new ParallelSparseMatrixOperationsOfDouble(blockSize))
+					.Else(new SequentialSparseMatrixOperationsOfDouble());
 
 			IDecisionExpressionSource aunfMultiplyOperations = Decisions.Return(new SequentialAunfMatrixOperationsOfDouble());
 
@@ -170,7 +170,7 @@ namespace WELSATRO.Analysis.Common.Math.Operations
 
 		public static IDecisionExpressionSource Sequential()
 		{
-			IDecisionExpressionSource nativeDenseVectorOperations = Decisions.Return(new NativeSequentialDenseVectorOperationsOfDouble());
+			IDecisionExpressionSource nativeDenseVectorOperations = Decisions.Return(new SequentialDenseOperationsOfDouble());
 
 			var blockOperations = Decisions.Conditional()
 					.If(oi => oi.Name == OperationName.VectorMatrixScalarProductWithColumn, Decisions.Factory<SequentialBlockScalarProductWithColumnOperationOfDouble>())
@@ -178,7 +178,7 @@ namespace WELSATRO.Analysis.Common.Math.Operations
 
 			IDecisionExpressionSource basicSparseMultiplyFormLeftOperations = Decisions.Return(new SequentialSparseMatrixOperationsOfDouble());
 
-			IDecisionExpressionSource nativeSparseMultiplyFormLeftOperations = Decisions.Return(new NativeSequentialSparseMatrixOperationsOfDouble());
+			IDecisionExpressionSource nativeSparseMultiplyFormLeftOperations = Decisions.Return(new SequentialSparseMatrixOperationsOfDouble());
 
 			var aunfMultiplyOperations = Decisions.Conditional()
 					.If(oi => oi.GetBase<IAunfMatrix<double>>().SparseMatrix.Columns > 20, new ParallelAunfMatrixOperationsOfDouble(10))

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using WELSATRO.Analysis.Common.GarbageSlicing;
 using WELSATRO.Analysis.Common.Math.Exceptions;
 using WELSATRO.Analysis.Common.Math.Operations;
 using WELSATRO.Analysis.Common.Math.Operations.Marker;

@@ -1,5 +1,4 @@
 using System;
-using WELSATRO.Analysis.Common.GarbageSlicing;
 using WELSATRO.Analysis.Common.Math.Operations;
 
 namespace WELSATRO.Analysis.Common.Math.Vector {

@@ -2,11 +2,12 @@
 
 namespace WELSATRO.Analysis.Common.Math.Vector {
     using System.Collections.Generic;
+    using WELSATRO.Analysis.Common.Math.Operations.Marker;
 
     /// <summary>
     /// Common interface for accessing vector objects.
     /// </summary>
-    public interface IVector<T>: IEnumerable<T> {
+    public interface IVector<T>: IEnumerable<T>, IOperable<T> {
 
         #region Property
         long Length { get; }

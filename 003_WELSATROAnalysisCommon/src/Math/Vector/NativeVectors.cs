@@ -1,5 +1,4 @@
 using System;
-using WELSATRO.Analysis.Common.GarbageSlicing;
 using WELSATRO.Analysis.Common.Math.Operations;
 using PeterO.Numbers;
 
@@ -32,6 +31,7 @@ namespace WELSATRO.Analysis.Common.Math.Vector {
 		}
 	}
 
+#if NATIVE_STORAGE // The unmanaged halves of this partial class were never shipped (see README.md).
 	internal partial class NativeVectorOfDouble : AbstractVector<double>, IDisposableVector<double>, INativeVector<double> {
 		unsafe private double* buffer;
 
@@ -84,4 +84,5 @@ namespace WELSATRO.Analysis.Common.Math.Vector {
 		public override IFlexiblePartialVector<double> GetFlexiblePartial(long startIndex, long partialLength, long stride = 1) =>
 			new FlexibleNativePartialVectorWrapperOfDouble(OperationContext, this, startIndex, partialLength, stride);
 	}
+#endif
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using WELSATRO.Analysis.Common.GarbageSlicing;
 using WELSATRO.Analysis.Common.Math.Operations;
 using WELSATRO.Analysis.Common.Math.Operations.Marker;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using WELSATRO.Analysis.Common.GarbageSlicing;
 using WELSATRO.Analysis.Common.Math.Operations;
 using PeterO.Numbers;
 using ZetaModelChecker.TemporalLogics.Common.ExpressionTree;
@@ -59,12 +58,11 @@ namespace WELSATRO.Analysis.Common.Math.Vector {
 		}
 
 		public static IDisposableVector<double> NewDisposableDoubleVector(long length) {
-			return new NativeVectorOfDouble(OperationContext.Default, length);
+			return new DisposableArray<double>(OperationContext.Default, length);
 		}
 
 		/// <summary>
-		/// Only double, backed by a native buffer, and EFloat, backed by an array, are supported;
-		/// every other type throws.
+		/// Only double and EFloat, both backed by an array, are supported; every other type throws.
 		/// </summary>
 		public static IDisposableVector<T> NewDisposableVector<T>(long length) {
 			if (typeof(T) == typeof(double))

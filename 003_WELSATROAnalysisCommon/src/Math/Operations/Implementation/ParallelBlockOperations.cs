@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using WELSATRO.Analysis.Common.Math.LinearAlgebra;
 using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
-using WELSATRO.Analysis.Common.Parallel;
 
 namespace WELSATRO.Analysis.Common.Math.Operations.Implementation
 {

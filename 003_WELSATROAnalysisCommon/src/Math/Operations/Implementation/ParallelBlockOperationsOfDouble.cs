@@ -1,6 +1,4 @@
-using WELSATRO.Analysis.Common.Math.LinearAlgebra;
 using WELSATRO.Analysis.Common.Math.Vector;
-using WELSATRO.Analysis.Common.Parallel;
 using System;
 using System.Linq;
 

@@ -137,8 +137,87 @@ namespace WELSATRO.Analysis.Common.Math.Operations.Implementation
             return result;
         }
 
-        protected abstract IVector<T> MultiplyFromLeftWithBuffers(IKroneckerMatrix<T> matrix, IVector<T> leftOperand,
-            IVector<T> buf1, IVector<T> buf2, IFlexiblePartialVector<T> partial1, IFlexiblePartialVector<T> partial2);
+        /// <summary>
+        /// Applies the factors left to right, ping-ponging between the two buffers so that no
+        /// factor's output overwrites its own input.
+        /// </summary>
+        private IVector<T> MultiplyFromLeftWithBuffers(IKroneckerMatrix<T> matrix, IVector<T> leftOperand, IVector<T> buf1, IVector<T> buf2, IFlexiblePartialVector<T> partial1, IFlexiblePartialVector<T> partial2)
+        {
+            var source = buf1;
+            var target = buf2;
+            var vectorSource = partial1;
+            var vectorTarget = partial2;
+            // The operand is copied into the first buffer because each factor pass reads the
+            // source through the partial views, never from leftOperand directly.
+            Vectors.Set(source, leftOperand);
+            long iLeftBlock = 1;
+            // Starts as the product of the rows of every factor after the first. For factor rows
+            // 2,3,4 it begins at 12, then becomes 4, then 1.
+            var lcmRows = 1L;
+            for (int matrixIndex = 1; matrixIndex < matrix.Factors.Count; matrixIndex++)
+            {
+                lcmRows *= matrix.Factors[matrixIndex].Rows;
+            }
+            var operationContext = ((AbstractMatrix<T>)matrix).OperationContext;
+            // The vectors are swapped only after a non-identity factor, so an identity factor
+            // costs nothing and the data stays in the current source.
+            for (int matrixIndex = 0; matrixIndex < matrix.Factors.Count; matrixIndex++)
+            {
+                var factor = matrix.Factors[matrixIndex];
+                if (!factor.IsIdentity)
+                {
+                    MultiplyFromLeftInnerLoop(factor, operationContext, vectorSource, vectorTarget, iLeftBlock, lcmRows);
+                    var tmp = target;
+                    target = source;
+                    source = tmp;
+                    var tmp2 = vectorTarget;
+                    vectorTarget = vectorSource;
+                    vectorSource = tmp2;
+                }
+                // The count of blocks left of the next factor grows by this factor's columns,
+                // because the vector now holds its output.
+                iLeftBlock *= factor.Columns;
+                if (matrixIndex != matrix.Factors.Count - 1)
+                {
+                    lcmRows /= matrix.Factors[matrixIndex + 1].Rows;
+                }
+            }
+            // After the final swap, source is the buffer holding the last written result.
+            return source;
+        }
+
+        /// <summary>
+        /// For each of iLeft blocks and each of iRight interleaved positions, multiplies the
+        /// strided slice (stride iRight) by the factor.
+        /// </summary>
+        private void MultiplyFromLeftInnerLoop(IMatrix<T> factor, OperationContext operationContext, IFlexiblePartialVector<T> sourcePartial, IFlexiblePartialVector<T> targetPartial, long iLeft, long iRight)
+        {
+            var factorRows = factor.Rows;
+            var factorColumns = factor.Columns;
+            var sourceOffset = 0L;
+            var targetOffset = 0L;
+
+            // The operation is looked up once per factor, with these partial vectors, and reused
+            // for every slice.
+            var multiply = operationContext
+                .GetOperation<IVectorMatrixMultiplyFromLeftOperation<T>>(
+                OperationName.VectorMatrixMultiplyFromLeft, factor, sourcePartial, targetPartial);
+
+            for (long i = 0L; i < iLeft; ++i)
+            {
+                for (long j = 0; j < iRight; ++j)
+                {
+                    sourcePartial.SetPartial(sourceOffset + j, factorRows, iRight);
+                    targetPartial.SetPartial(targetOffset + j, factorColumns, iRight);
+
+                    multiply.Invoke(factor, sourcePartial, targetPartial);
+                }
+                // Each block spans rows·iRight entries in the source and columns·iRight in the
+                // target, since the vector length changes from rows to columns.
+                sourceOffset += factorRows * iRight;
+                targetOffset += factorColumns * iRight;
+            }
+        }
 
         private IVector<T> MultiplyFromRightWithBuffers(IKroneckerMatrix<T> matrix, IVector<T> rightOperand,
             IVector<T> buf1, IVector<T> buf2)

@@ -1,6 +1,5 @@
 using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
-using WELSATRO.Analysis.Common.Support;
 using PeterO.Numbers;
 
 namespace WELSATRO.Analysis.Common.Math.Operations.Implementation {
