@@ -65,16 +65,16 @@ namespace ZetaModelChecker.DecisionDiagrams.MDD
     /// </summary>
     public abstract class MDDLevel
     {
-        private protected MDDLevel(MDDLevel lowerLevel, DDNode<MDDEdge> terminalZero)
+        private readonly UniqueTable<MDDEdge> table;
+
+        internal MDDLevel(MDDLevel lowerLevel, DDNode<MDDEdge> terminalZero)
         {
             LowerMddLevel = lowerLevel;
-            Table = new UniqueTable<MDDEdge>(this, lowerLevel, terminalZero);
+            table = new UniqueTable<MDDEdge>(this, lowerLevel, terminalZero);
         }
 
         /// <summary>The level right below; null for the terminal level.</summary>
         public MDDLevel LowerMddLevel { get; }
-
-        private protected UniqueTable<MDDEdge> Table { get; }
 
         /// <summary>
         /// Merges the node into the level's unique table and returns the node to use from now on: an equal node
@@ -83,34 +83,34 @@ namespace ZetaModelChecker.DecisionDiagrams.MDD
         /// </summary>
         public virtual DDNode<MDDEdge> CheckIn(DDNode<MDDEdge> node, bool flag)
         {
-            return Table.CheckIn(node);
+            return table.CheckIn(node);
         }
 
         /// <summary>The states in both sets.</summary>
         public DDNode<MDDEdge> Intersect(DDNode<MDDEdge> a, DDNode<MDDEdge> b)
         {
-            Table.CheckOnLevel(a, nameof(a));
-            Table.CheckOnLevel(b, nameof(b));
+            table.CheckOnLevel(a, nameof(a));
+            table.CheckOnLevel(b, nameof(b));
             return Apply(false, a, b, new Dictionary<(DDNode<MDDEdge>, DDNode<MDDEdge>), DDNode<MDDEdge>>());
         }
 
         /// <summary>The states in <paramref name="a"/> but not in <paramref name="b"/>.</summary>
         public DDNode<MDDEdge> Minus(DDNode<MDDEdge> a, DDNode<MDDEdge> b)
         {
-            Table.CheckOnLevel(a, nameof(a));
-            Table.CheckOnLevel(b, nameof(b));
+            table.CheckOnLevel(a, nameof(a));
+            table.CheckOnLevel(b, nameof(b));
             return Apply(true, a, b, new Dictionary<(DDNode<MDDEdge>, DDNode<MDDEdge>), DDNode<MDDEdge>>());
         }
 
         private DDNode<MDDEdge> Apply(bool minus, DDNode<MDDEdge> a, DDNode<MDDEdge> b,
             Dictionary<(DDNode<MDDEdge>, DDNode<MDDEdge>), DDNode<MDDEdge>> memo)
         {
-            var terminalZero = Table.TerminalZero;
-            if (Table.IsEmpty(a))
+            var terminalZero = table.TerminalZero;
+            if (table.IsEmpty(a))
             {
                 return terminalZero;
             }
-            if (Table.IsEmpty(b))
+            if (table.IsEmpty(b))
             {
                 return minus ? a : terminalZero;
             }
@@ -138,7 +138,7 @@ namespace ZetaModelChecker.DecisionDiagrams.MDD
                     node[key] = MDDEdge.Create(child);
                 }
             }
-            result = Table.CheckIn(node);
+            result = table.CheckIn(node);
             memo.Add((a, b), result);
             return result;
         }

@@ -239,7 +239,7 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
         {
             if (typeof(T) == typeof(double))
             {
-                return (IDisposeableSparseMatrix<T>)(object)new DisposableSparseMatrix<double>(OperationContext.Default, rows, columns);
+                return (IDisposeableSparseMatrix<T>)(object)new DisposableSparseMatrixOfDouble(OperationContext.Default, rows, columns);
             }
             throw new NotSupportedException();
         }
