@@ -1,6 +1,7 @@
 // Stand-in for ZetaModelChecker (not available): the arithmetic expression tree that the analysis
 // library builds its symbolic results from. Written from the library's callers.
 using System.Collections.Generic;
+using System.Text;
 using ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree;
 
 namespace ZetaModelChecker.TemporalLogics.Common.ExpressionTree
@@ -55,21 +56,43 @@ namespace ZetaModelChecker.TemporalLogics.Common.ExpressionTree
 
         public override bool Equals(object obj)
         {
-            return ReferenceEquals(this, obj) || obj is Expression other && GetHashCode() == other.GetHashCode() && EqualsNode(other);
+            return ReferenceEquals(this, obj) || obj is Expression other && GetHashCode() == other.GetHashCode() && StackGuard.Run(EqualsNode, other);
         }
 
         public override int GetHashCode()
         {
             if (hash == 0)
             {
-                int h = ComputeHashCode();
+                int h = StackGuard.Run(_ => ComputeHashCode(), 0);
                 hash = h == 0 ? 1 : h;
             }
 
             return hash;
         }
 
-        internal string ToString(int precedence) => Precedence < precedence ? "(" + ToString() + ")" : ToString();
+        /// <summary>Readable infix form in the invariant culture, which the parser reads back.</summary>
+        public sealed override string ToString()
+        {
+            var text = new StringBuilder();
+            Write(text, 0);
+            return text.ToString();
+        }
+
+        /// <summary>Appends the infix form, in parentheses when the node binds less strongly than <paramref name="precedence"/>.</summary>
+        internal void Write(StringBuilder text, int precedence)
+        {
+            bool parentheses = Precedence < precedence;
+            text.Append(parentheses ? "(" : string.Empty);
+            StackGuard.Run(t =>
+            {
+                WriteNode(t);
+                return 0;
+            }, text);
+            text.Append(parentheses ? ")" : string.Empty);
+        }
+
+        /// <summary>Appends the infix form of this node, its operands written with <see cref="Write"/>.</summary>
+        internal abstract void WriteNode(StringBuilder text);
     }
 
     /// <summary>

@@ -4,8 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using PeterO.Numbers;
 using ZetaModelChecker.TemporalLogics.Common.ExpressionTree;
+using ZetaModelChecker.TemporalLogics.Grammars;
 
 namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 {
@@ -33,7 +35,7 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => (Value == 0 ? 0.0 : Value).GetHashCode();
 
-        public override string ToString() => Value.ToString("R", CultureInfo.InvariantCulture);
+        internal override void WriteNode(StringBuilder text) => text.Append(Value.ToString("R", CultureInfo.InvariantCulture));
     }
 
     /// <summary>A high-precision constant.</summary>
@@ -56,7 +58,7 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => (Value.IsZero ? 0.0 : Value.ToDouble()).GetHashCode();
 
-        public override string ToString() => Value.ToString();
+        internal override void WriteNode(StringBuilder text) => text.Append(Value.IsFinite ? Value.ToShortestString(EContext.ForPrecision(System.Math.Max(1, (int)Value.Mantissa.GetUnsignedBitLengthAsInt64()))) : Value.ToString());
     }
 
     /// <summary>The double zero.</summary>
@@ -89,7 +91,8 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => Name.GetHashCode();
 
-        public override string ToString() => Name;
+        /// <summary>The name, in double quotes when it is not a plain identifier.</summary>
+        internal override void WriteNode(StringBuilder text) => text.Append(ArithmeticExpressionParser.IsPlainName(Name) ? Name : "\"" + Name.Replace("\"", "\"\"") + "\"");
     }
 
     /// <summary>A call of a named function.</summary>
@@ -113,7 +116,17 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => Arguments.Aggregate(Name.GetHashCode(), (h, a) => h * 31 + a.GetHashCode());
 
-        public override string ToString() => Name + "(" + string.Join(", ", Arguments) + ")";
+        internal override void WriteNode(StringBuilder text)
+        {
+            text.Append(Name).Append('(');
+            for (int i = 0; i < Arguments.Count; i++)
+            {
+                text.Append(i == 0 ? string.Empty : ", ");
+                Arguments[i].Write(text, 0);
+            }
+
+            text.Append(')');
+        }
     }
 
     /// <summary>A sum of terms; <c>a - b</c> is the sum of <c>a</c> and <c>-b</c>.</summary>
@@ -138,26 +151,23 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => Terms.Aggregate(17, (h, t) => h * 31 + t.GetHashCode());
 
-        public override string ToString()
+        internal override void WriteNode(StringBuilder text)
         {
-            var text = new System.Text.StringBuilder();
             for (int i = 0; i < Terms.Count; i++)
             {
                 if (i == 0)
                 {
-                    text.Append(Terms[i].ToString(1));
+                    Terms[i].Write(text, 1);
                 }
                 else if (Terms[i] is Negate n)
                 {
-                    text.Append(" - ").Append(n.Operand.ToString(2));
+                    n.Operand.Write(text.Append(" - "), 2);
                 }
                 else
                 {
-                    text.Append(" + ").Append(Terms[i].ToString(2));
+                    Terms[i].Write(text.Append(" + "), 2);
                 }
             }
-
-            return text.ToString();
         }
     }
 
@@ -184,7 +194,13 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => Factors.Aggregate(19, (h, t) => h * 37 + t.GetHashCode());
 
-        public override string ToString() => string.Join(" * ", Factors.Select((f, i) => f.ToString(i == 0 ? 2 : 3)));
+        internal override void WriteNode(StringBuilder text)
+        {
+            for (int i = 0; i < Factors.Count; i++)
+            {
+                Factors[i].Write(text.Append(i == 0 ? string.Empty : " * "), i == 0 ? 2 : 3);
+            }
+        }
     }
 
     /// <summary>A quotient.</summary>
@@ -208,7 +224,11 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => Dividend.GetHashCode() * 41 + Divisor.GetHashCode();
 
-        public override string ToString() => Dividend.ToString(2) + " / " + Divisor.ToString(3);
+        internal override void WriteNode(StringBuilder text)
+        {
+            Dividend.Write(text, 2);
+            Divisor.Write(text.Append(" / "), 3);
+        }
     }
 
     /// <summary>A negation.</summary>
@@ -229,6 +249,6 @@ namespace ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree
 
         protected override int ComputeHashCode() => ~Operand.GetHashCode();
 
-        public override string ToString() => "-" + Operand.ToString(4);
+        internal override void WriteNode(StringBuilder text) => Operand.Write(text.Append('-'), 4);
     }
 }
