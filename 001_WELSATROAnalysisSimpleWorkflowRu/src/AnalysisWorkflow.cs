@@ -581,13 +581,13 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
 						return;
 					}
 
-					// computeAccumulated is true when there are instantaneous state-based rewards;
+					// computeInstantaneous is true when there are instantaneous state-based rewards;
 					// it forces the probability vector to be computed even when termination would
-					// skip it. computeInstantaneous is true only for transient analysis with
+					// skip it. computeAccumulated is true only for transient analysis with
 					// accumulated state-based rewards, and it gates the accumulated vector and
 					// accumulated rewards further down.
-					bool computeAccumulated = instantaneousStateBasedRewardConfigurations.Count > 0;
-					bool computeInstantaneous = analysisConfiguration.AnalysisType == AnalysisType.Transient && accumulatedStateBasedRewardConfigurations.Count > 0;
+					bool computeInstantaneous = instantaneousStateBasedRewardConfigurations.Count > 0;
+					bool computeAccumulated = analysisConfiguration.AnalysisType == AnalysisType.Transient && accumulatedStateBasedRewardConfigurations.Count > 0;
 
 					// Switches to the analysis operation mode. This happens before the
 					// AnalysisType null check, so that check fails only after the switch.
@@ -603,7 +603,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
 						// The probability vector is skipped only when nothing downstream reads it.
 						// That means no instantaneous state rewards and a termination point other
 						// than AfterAnalysis or RunWhole.
-						if (computeAccumulated || analysisConfiguration.WorkflowTermination == WorkflowTermination.AfterAnalysis || analysisConfiguration.WorkflowTermination == WorkflowTermination.RunWhole)
+						if (computeInstantaneous || analysisConfiguration.WorkflowTermination == WorkflowTermination.AfterAnalysis || analysisConfiguration.WorkflowTermination == WorkflowTermination.RunWhole)
 						{
 							NotifyObserver("BeforeProbability");
 							probabilityVector = GetProbabilityVectorForSteadyState(bufferProvider);
@@ -622,7 +622,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
 							throw new InvalidOperationException("Transient analysis time interval is not specified");
 						}
 
-						if (computeAccumulated || analysisConfiguration.WorkflowTermination == WorkflowTermination.AfterAnalysis || analysisConfiguration.WorkflowTermination == WorkflowTermination.RunWhole)
+						if (computeInstantaneous || analysisConfiguration.WorkflowTermination == WorkflowTermination.AfterAnalysis || analysisConfiguration.WorkflowTermination == WorkflowTermination.RunWhole)
 						{
 							NotifyObserver("BeforeProbability");
 							probabilityVector = GetProbabilityVectorForTransient(bufferProvider);
@@ -1103,7 +1103,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
 						bufferProvider.UngetObject(probabilityVector);
 					}
 
-					if (computeInstantaneous)
+					if (computeAccumulated)
 					{
 						NotifyObserver("BeforeAccProbability");
 
@@ -1715,10 +1715,6 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
 				}
 
 				CheckToleranceAndMaxIteration("Group Jacobi");
-
-				ILinearEquationSolver<double> innerAlgorithm = InitializeInnerLinearEquationSolver(bufferProvider, "Gauss-Seidel");
-
-				((GroupGaussSeidelIteration)algorithm).InnerLinearEquationSolver = innerAlgorithm;
 
 				// ReSharper restore PossibleInvalidOperationException
 			}

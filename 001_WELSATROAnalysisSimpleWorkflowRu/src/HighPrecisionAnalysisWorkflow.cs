@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using MDDAnalysisComponent.DecDiagPackage.Generic;
 using MDDAnalysisComponent.DecDiagPackage.MDDPackage;
 using MDDAnalysisComponent.Truc.Group;
 using MDDAnalysisComponent.Truc.Groups;
@@ -1463,8 +1462,6 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                     throw new InvalidOperationException("Steady state analysis algorithm type for group Jacobi iteration is not specified");
                 }
                 CheckToleranceAndMaxIteration("Group Jacobi");
-                ILinearEquationSolver<EFloat> innerLinearEquationSolver2 = InitializeInnerLinearEquationSolver(bufferProvider, "Gauss-Seidel");
-                ((GroupGaussSeidelIterationOfHighPrecision)linearEquationSolver).InnerLinearEquationSolver = innerLinearEquationSolver2;
             }
             return linearEquationSolver;
         }

@@ -8,11 +8,11 @@ using System.Threading;
 using MDDAnalysisComponent.Truc.Group;
 using WELSATRO.Analysis.Common;
 using WELSATRO.Analysis.Common.Algorithm;
+using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
 using WELSATRO.Analysis.Common.PetriNet;
 using WELSATRO.Analysis.PetriNet.GeneratorComposer;
 using WELSATRO.Analysis.PetriNet.Rewards;
-using WELSATRO.Analysis.PetriNet.Sensitivity;
 using WELSATRO.Analysis.PetriNet.SymbolicComputation;
 using WELSATRO.Analysis.PetriNet.SymbolicStateSpace;
 using WELSATRO.Analysis.PetriNet.DecisionDiagram;
@@ -259,91 +259,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                         .ReduceHighPrecisionExpression(
                             expr, Precision.Context);
 
-            // This and the following policy checks rely on the numeric order of
-            // SymbolicEvaluationPolicy values, so each higher policy includes the reductions of
-            // the lower ones. PreliminaryReduction reduces only the diagonal entries.
-            if (policy >= SymbolicEvaluationPolicy.PreliminaryReduction)
-            {
-                for (long i = 0; i < symbolicGenerator.Rows; ++i)
-                {
-                    symbolicGenerator[i, i] = reduceExpression(symbolicGenerator[i, i]);
-                }
-            }
-
-            // Off-diagonal entries are reduced only at AllowTotalExplosion. The diagonal was
-            // already reduced above and is skipped here.
-            if (policy >= SymbolicEvaluationPolicy.AllowTotalExplosion)
-            {
-                for (long i = 0; i < symbolicGenerator.Rows; ++i)
-                {
-                    for (long j = 0; j < i; ++j)
-                    {
-                        symbolicGenerator[i, j] = reduceExpression(symbolicGenerator[i, j]);
-                    }
-
-                    for (long j = i+1; j < symbolicGenerator.Columns; ++j)
-                    {
-                        symbolicGenerator[i, j] = reduceExpression(symbolicGenerator[i, j]);
-                    }
-                }
-            }
-
-            var solver = 
-                new SymbolicLuLinearEquationSolver
-                {
-                    LuDecompositionAlgorithm = new SymbolicLuDecompositionAlgorithm
-                    {
-                        Constants = ConstantProvider.HighPrecision,
-                        Reduce = reduceExpression,
-                        CancellationToken = token,
-                        ProgressReporter = progressReporter.GetNew("LU Decomposition")
-                    },
-                    Constants = ConstantProvider.HighPrecision,
-                    Reduce = reduceExpression,
-                    Matrix = symbolicGenerator,
-                    InitialGuess = Vectors.NewArray(symbolicGenerator.Columns, (Expression)ConstantValue.Create(0)),
-                    CancellationToken = token,
-                    ProgressReporter = progressReporter.GetNew("LU Solver")
-                };
-
-            solver.Execute();
-
-            var inputVector = solver.ResultVector;
-
-            // At AllowTotalExplosion the raw solution is reduced before normalising, so the sum
-            // below works on simpler terms.
-            if (policy >= SymbolicEvaluationPolicy.AllowTotalExplosion)
-            {
-                for (long i = 0; i < inputVector.Length; ++i)
-                {
-                    inputVector[i] = reduceExpression(inputVector[i]);
-                }
-            }
-
-            // This throws on an empty solution vector. The sum stays symbolic whenever free
-            // parameters remain.
-            Expression total = inputVector[0];
-
-            for (int i = 1; i < inputVector.Length; ++i)
-            {
-                total += inputVector[i];
-            }
-
-            // Dividing by the sum makes the entries sum to one. For example, [2, 6] has total 8
-            // and becomes [0.25, 0.75]. The quotients are reduced only at FinalReduction.
-            for (int i = 0; i < inputVector.Length; ++i)
-            {
-                inputVector[i] = inputVector[i] / total;
-            }
-
-            if (policy >= SymbolicEvaluationPolicy.FinalReduction)
-            {
-                for (long i = 0; i < inputVector.Length; ++i)
-                {
-                    inputVector[i] = reduceExpression(inputVector[i]);
-                }
-            }
-
+            var inputVector = SolveSteadyState(symbolicGenerator, reduceExpression, token);
 
             var ctlEvaluator =
                 new EvaluateCtlExpressionAlgorithm
@@ -470,6 +386,109 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                         result.ToString()));
             }
 
+            CalculateComplexRewards(reduceExpression, token);
+        }
+
+        /// <summary>
+        /// Solves the symbolic generator for the steady-state distribution, reducing as the policy
+        /// asks, and normalises it.
+        /// </summary>
+        private IVector<Expression> SolveSteadyState(IMatrix<Expression> symbolicGenerator, Func<Expression, Expression> reduceExpression, CancellationToken token)
+        {
+            // This and the following policy checks rely on the numeric order of
+            // SymbolicEvaluationPolicy values, so each higher policy includes the reductions of
+            // the lower ones. PreliminaryReduction reduces only the diagonal entries.
+            if (policy >= SymbolicEvaluationPolicy.PreliminaryReduction)
+            {
+                for (long i = 0; i < symbolicGenerator.Rows; ++i)
+                {
+                    symbolicGenerator[i, i] = reduceExpression(symbolicGenerator[i, i]);
+                }
+            }
+
+            // Off-diagonal entries are reduced only at AllowTotalExplosion. The diagonal was
+            // already reduced above and is skipped here.
+            if (policy >= SymbolicEvaluationPolicy.AllowTotalExplosion)
+            {
+                for (long i = 0; i < symbolicGenerator.Rows; ++i)
+                {
+                    for (long j = 0; j < i; ++j)
+                    {
+                        symbolicGenerator[i, j] = reduceExpression(symbolicGenerator[i, j]);
+                    }
+
+                    for (long j = i+1; j < symbolicGenerator.Columns; ++j)
+                    {
+                        symbolicGenerator[i, j] = reduceExpression(symbolicGenerator[i, j]);
+                    }
+                }
+            }
+
+            var solver = 
+                new SymbolicLuLinearEquationSolver
+                {
+                    LuDecompositionAlgorithm = new SymbolicLuDecompositionAlgorithm
+                    {
+                        Constants = ConstantProvider.HighPrecision,
+                        Reduce = reduceExpression,
+                        CancellationToken = token,
+                        ProgressReporter = progressReporter.GetNew("LU Decomposition")
+                    },
+                    Constants = ConstantProvider.HighPrecision,
+                    Reduce = reduceExpression,
+                    Matrix = symbolicGenerator,
+                    InitialGuess = Vectors.NewArray(symbolicGenerator.Columns, (Expression)ConstantValue.Create(0)),
+                    CancellationToken = token,
+                    ProgressReporter = progressReporter.GetNew("LU Solver")
+                };
+
+            solver.Execute();
+
+            var inputVector = solver.ResultVector;
+
+            // At AllowTotalExplosion the raw solution is reduced before normalising, so the sum
+            // below works on simpler terms.
+            if (policy >= SymbolicEvaluationPolicy.AllowTotalExplosion)
+            {
+                for (long i = 0; i < inputVector.Length; ++i)
+                {
+                    inputVector[i] = reduceExpression(inputVector[i]);
+                }
+            }
+
+            // This throws on an empty solution vector. The sum stays symbolic whenever free
+            // parameters remain.
+            Expression total = inputVector[0];
+
+            for (int i = 1; i < inputVector.Length; ++i)
+            {
+                total += inputVector[i];
+            }
+
+            // Dividing by the sum makes the entries sum to one. For example, [2, 6] has total 8
+            // and becomes [0.25, 0.75]. The quotients are reduced only at FinalReduction.
+            for (int i = 0; i < inputVector.Length; ++i)
+            {
+                inputVector[i] = inputVector[i] / total;
+            }
+
+            if (policy >= SymbolicEvaluationPolicy.FinalReduction)
+            {
+                for (long i = 0; i < inputVector.Length; ++i)
+                {
+                    inputVector[i] = reduceExpression(inputVector[i]);
+                }
+            }
+
+            return inputVector;
+        }
+
+        /// <summary>
+        /// Computes the complex rewards from the state and event reward expressions, then reports
+        /// the summary.
+        /// </summary>
+        private void CalculateComplexRewards(Func<Expression, Expression> reduceExpression, CancellationToken token)
+        {
             var gcr =
                 new SymbolicComplexRewardCalculationAlgorithm
                 {

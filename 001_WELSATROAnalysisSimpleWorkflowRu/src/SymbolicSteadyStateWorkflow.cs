@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using WELSATRO.Analysis.Common;
 using WELSATRO.Analysis.Common.Algorithm;
+using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
 using WELSATRO.Analysis.PetriNet.DecisionDiagram;
 using WELSATRO.Analysis.PetriNet.GeneratorComposer;
@@ -184,6 +185,99 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
             // EDD (symbolic) steady-state evaluation
             Func<Expression, Expression> simple = EvaluateConstantExpressionsVisitor.ReduceExpression;
 
+            var pi = SolveSteadyState(generator, constants, simple, token);
+
+            var ctlEvaluatorAlgorithm                  = new EvaluateCtlExpressionAlgorithm();
+            ctlEvaluatorAlgorithm.PetriToolKmGroups    = symbolicStateSpaceAlgorithm.KmGroups;
+            ctlEvaluatorAlgorithm.TargetMddGraph       = mdd;
+            ctlEvaluatorAlgorithm.PetriToolStateSpaceMdd = symbolicStateSpaceAlgorithm.Mdd;
+            ctlEvaluatorAlgorithm.PetriNet             = welsatroPetriNet;
+            // This converter has its own instance with a NullProgressReporter, so its runs inside
+            // CTL evaluation do not show up as progress.
+            ctlEvaluatorAlgorithm.MddConverterAlgorithm  = new MddConverterAlgorithm
+            {
+                PetriToolMdd      = symbolicStateSpaceAlgorithm.Mdd,
+                ProgressReporter = new NullProgressReporter("MDD Converter"),
+                CancellationToken = token
+            };
+            ctlEvaluatorAlgorithm.ProgressReporter         = progressReporter.GetNew("Evaluate CTL");
+            ctlEvaluatorAlgorithm.CancellationToken        = token;
+
+            var stateReward                           = new SymbolicStateRewardCalculationFromSymbolicStateSpaceAlgorithm();
+            // State rewards are evaluated with the marking's integer values, unlike the plain
+            // reduction used for the matrix and the vector.
+            stateReward.Evaluate                      = (expr, ints) => EvaluateConstantExpressionsVisitor.ReduceExpression(ints, null, expr, EvaluateConstantExpressionsVisitor.DefaultFunctionEvaluators);
+            stateReward.Parse                         = ArithmeticParser.Parse;
+            stateReward.Constants                     = constants;
+            stateReward.TransitionRateProvider        = transitionRateProvider;
+            stateReward.TransitionIdAndIndexMapping   = transitionInfo;
+            stateReward.PlaceIdAndIndexMapping        = placeInfo;
+            stateReward.PetriNet                      = convertedToWelsatroPetriNet;
+            stateReward.LocalMarkings                 = localMarkings;
+            stateReward.SymbolicStateSpace            = stSpace;
+            stateReward.InputVector                   = pi;
+            stateReward.CtlEvaluatorAlgorithm         = ctlEvaluatorAlgorithm;
+            stateReward.LocalStateTransitions         = symbolicStateSpaceAlgorithm.LocalStateTransitions;
+            stateReward.ProgressReporter              = progressReporter.GetNew("Symbolic State Reward");
+            stateReward.CancellationToken             = token;
+
+            // One algorithm instance is reused for every configuration. Only RewardConfiguration
+            // changes between runs.
+            foreach (var rewardConfiguration in stateBasedRewardConfigurations)
+            {
+                stateReward.RewardConfiguration = rewardConfiguration;
+                stateReward.Execute();
+                var result = stateReward.Reward;
+
+                if (policy >= SymbolicEvaluationPolicy.Simplify)
+                    result = simple(result);
+                
+                // Dictionary.Add throws on a name that is already present, including the same name
+                // under two reward kinds. Run then reports it as a failure, and the results added
+                // before it are kept.
+                RewardExpressions.Add(rewardConfiguration.ConfigurationName, result);
+                AnalysisResults.Add(new AnalysisResultOfReward<Expression>(rewardConfiguration.ConfigurationName, rewardConfiguration.ConfigurationName, result, result.ToString()));
+            }
+
+            // Event rewards
+            var eventReward = new SymbolicEventRewardCalculationFromSymbolicStateSpaceAlgorithm();
+            eventReward.Evaluate                    = stateReward.Evaluate;
+            eventReward.Parse                       = ArithmeticParser.Parse;
+            eventReward.Constants                   = constants;
+            eventReward.Reduce                      = simple;
+            eventReward.Policy                      = policy;
+            eventReward.TransitionIdAndIndexMapping = transitionInfo;
+            eventReward.SymbolicStateSpace          = stSpace;
+            eventReward.LocalStateTransitions       = symbolicStateSpaceAlgorithm.LocalStateTransitions;
+            eventReward.PetriNet                    = convertedToWelsatroPetriNet;
+            eventReward.LocalMarkings               = localMarkings;
+            eventReward.InputVector                 = pi;
+            eventReward.CtlEvaluatorAlgorithm       = ctlEvaluatorAlgorithm;
+            eventReward.ProgressReporter            = progressReporter.GetNew("Symbolic Event Reward");
+            eventReward.CancellationToken           = token;
+
+            foreach (var eventRewardConfiguration in eventBasedRewardConfigurations)
+            {
+                eventReward.EventRewardConfiguration = eventRewardConfiguration;
+                eventReward.Execute();
+                var result = eventReward.Reward;
+
+                if (policy >= SymbolicEvaluationPolicy.Simplify)
+                    result = simple(result);
+
+                RewardExpressions.Add(eventRewardConfiguration.ConfigurationName, result);
+                AnalysisResults.Add(new AnalysisResultOfReward<Expression>(eventRewardConfiguration.ConfigurationName, eventRewardConfiguration.ConfigurationName, result, result.ToString()));
+            }
+
+            CalculateComplexRewards(constants, simple, token);
+        }
+
+        /// <summary>
+        /// Solves the symbolic generator for the steady-state distribution, reducing as the policy
+        /// asks, and normalises it.
+        /// </summary>
+        private IVector<Expression> SolveSteadyState(IMatrix<Expression> generator, IConstantProvider constants, Func<Expression, Expression> simple, CancellationToken token)
+        {
             // These steps rely on the numeric order of SymbolicEvaluationPolicy: each higher
             // policy includes the reductions of the lower ones. At SimplifyCheck and above the
             // diagonal is reduced.
@@ -256,84 +350,19 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                     pi[i] = simple(pi[i]);
             }
 
-            var ctlEvaluatorAlgorithm                  = new EvaluateCtlExpressionAlgorithm();
-            ctlEvaluatorAlgorithm.PetriToolKmGroups    = symbolicStateSpaceAlgorithm.KmGroups;
-            ctlEvaluatorAlgorithm.TargetMddGraph       = mdd;
-            ctlEvaluatorAlgorithm.PetriToolStateSpaceMdd = symbolicStateSpaceAlgorithm.Mdd;
-            ctlEvaluatorAlgorithm.PetriNet             = welsatroPetriNet;
-            // This converter has its own instance with a NullProgressReporter, so its runs inside
-            // CTL evaluation do not show up as progress.
-            ctlEvaluatorAlgorithm.MddConverterAlgorithm  = new MddConverterAlgorithm
-            {
-                PetriToolMdd      = symbolicStateSpaceAlgorithm.Mdd,
-                ProgressReporter = new NullProgressReporter("MDD Converter"),
-                CancellationToken = token
-            };
-            ctlEvaluatorAlgorithm.ProgressReporter         = progressReporter.GetNew("Evaluate CTL");
-            ctlEvaluatorAlgorithm.CancellationToken        = token;
+            return pi;
+        }
 
-            var stateReward                           = new SymbolicStateRewardCalculationFromSymbolicStateSpaceAlgorithm();
-            // State rewards are evaluated with the marking's integer values, unlike the plain
-            // reduction used for the matrix and the vector.
-            stateReward.Evaluate                      = (expr, ints) => EvaluateConstantExpressionsVisitor.ReduceExpression(ints, null, expr, EvaluateConstantExpressionsVisitor.DefaultFunctionEvaluators);
-            stateReward.Parse                         = ArithmeticParser.Parse;
-            stateReward.Constants                     = constants;
-            stateReward.TransitionRateProvider        = transitionRateProvider;
-            stateReward.TransitionIdAndIndexMapping   = transitionInfo;
-            stateReward.PlaceIdAndIndexMapping        = placeInfo;
-            stateReward.PetriNet                      = convertedToWelsatroPetriNet;
-            stateReward.LocalMarkings                 = localMarkings;
-            stateReward.SymbolicStateSpace            = stSpace;
-            stateReward.InputVector                   = pi;
-            stateReward.CtlEvaluatorAlgorithm         = ctlEvaluatorAlgorithm;
-            stateReward.LocalStateTransitions         = symbolicStateSpaceAlgorithm.LocalStateTransitions;
-            stateReward.ProgressReporter              = progressReporter.GetNew("Symbolic State Reward");
-            stateReward.CancellationToken             = token;
-
-            // One algorithm instance is reused for every configuration. Only RewardConfiguration
-            // changes between runs.
-            foreach (var rewardConfiguration in stateBasedRewardConfigurations)
-            {
-                stateReward.RewardConfiguration = rewardConfiguration;
-                stateReward.Execute();
-                var result = stateReward.Reward;
-
-                if (policy >= SymbolicEvaluationPolicy.Simplify)
-                    result = simple(result);
-                
-                // Dictionary.Add throws on a name that is already present, including the same name
-                // under two reward kinds. Run then reports it as a failure, and the results added
-                // before it are kept.
-                RewardExpressions.Add(rewardConfiguration.ConfigurationName, result);
-                AnalysisResults.Add(new AnalysisResultOfReward<Expression>(rewardConfiguration.ConfigurationName, rewardConfiguration.ConfigurationName, result, result.ToString()));
-            }
-
-            // Event rewards
-            var eventReward = new SymbolicEventRewardCalculationFromSymbolicStateSpaceAlgorithm();
-            eventReward.TransitionIdAndIndexMapping = transitionInfo;
-            eventReward.SymbolicStateSpace          = stSpace;
-            eventReward.LocalStateTransitions       = symbolicStateSpaceAlgorithm.LocalStateTransitions;
-            eventReward.PetriNet                    = convertedToWelsatroPetriNet;
-            eventReward.LocalMarkings               = localMarkings;
-            eventReward.InputVector                 = pi;
-            eventReward.CtlEvaluatorAlgorithm       = ctlEvaluatorAlgorithm;
-            eventReward.ProgressReporter            = progressReporter.GetNew("Symbolic Event Reward");
-            eventReward.CancellationToken           = token;
-
-            foreach (var eventRewardConfiguration in eventBasedRewardConfigurations)
-            {
-                eventReward.EventRewardConfiguration = eventRewardConfiguration;
-                eventReward.Execute();
-                var result = eventReward.Reward;
-
-                if (policy >= SymbolicEvaluationPolicy.Simplify)
-                    result = simple(result);
-
-                RewardExpressions.Add(eventRewardConfiguration.ConfigurationName, result);
-                AnalysisResults.Add(new AnalysisResultOfReward<Expression>(eventRewardConfiguration.ConfigurationName, eventRewardConfiguration.ConfigurationName, result, result.ToString()));
-            }
-
+        /// <summary>
+        /// Computes the complex rewards from the state and event reward expressions, then reports
+        /// the summary.
+        /// </summary>
+        private void CalculateComplexRewards(IConstantProvider constants, Func<Expression, Expression> simple, CancellationToken token)
+        {
             var complexReward = new SymbolicComplexRewardCalculationAlgorithm();
+            complexReward.Evaluate = simple;
+            complexReward.Parse = ArithmeticParser.Parse;
+            complexReward.Constants = constants;
             // The copy is taken before the loop. Complex rewards can therefore refer to state and
             // event rewards but not to other complex rewards computed in this loop.
             complexReward.RewardExpressions = new Dictionary<string, Expression>(RewardExpressions);

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using WELSATRO.Analysis.Common.Algorithm;
-using WELSATRO.Analysis.PetriNet.Solvers.CtmcSolver;
 using WELSATRO.Analysis.SimpleWorkflowRunner.AnalysisResult;
 using WELSATRO.Analysis.SimpleWorkflowRunner.Observer;
 

@@ -5,7 +5,6 @@ using System.Threading;
 using WELSATRO.Analysis.Common.Algorithm;
 using WELSATRO.Analysis.PetriNet.Pnml;
 using WELSATRO.Analysis.PetriNet.Rewards;
-using WELSATRO.Analysis.PetriNet.Solvers.CtmcSolver;
 using WELSATRO.Analysis.SimpleWorkflowRunner.AnalysisResult;
 using WELSATRO.Analysis.SimpleWorkflowRunner.Observer;
 
@@ -131,7 +130,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner.API
                                                                                accumulatedEventBasedRewardConfigurations,
                                                                                rewardBasedRewardConfigurations,
                                                                                sensitivitiesForRewards,
-                                                                               progressReporter,
+                                                                               progressReporter ?? new NullProgressReporter("Analysis"),
                                                                                null,
                                                                                false);
                 workflow.WorkflowObserver = observer;

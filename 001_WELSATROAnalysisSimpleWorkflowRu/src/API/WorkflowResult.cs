@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using WELSATRO.Analysis.PetriNet.Solvers.CtmcSolver;
 using WELSATRO.Analysis.SimpleWorkflowRunner.AnalysisResult;
 using WELSATRO.Analysis.SimpleWorkflowRunner.Observer;
 

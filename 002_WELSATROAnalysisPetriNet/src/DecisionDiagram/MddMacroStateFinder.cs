@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using MDDAnalysisComponent.DecDiagPackage.Generic;
 using WELSATRO.Analysis.Common.Algorithm;
 using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.PetriNet.MacroStates;

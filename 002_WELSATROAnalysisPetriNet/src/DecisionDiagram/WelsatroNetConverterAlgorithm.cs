@@ -45,7 +45,7 @@ namespace WELSATRO.Analysis.PetriNet.DecisionDiagram
 
             foreach (IPlace place in InputNet.Places)
             {
-                Place welsatroPlace = new Place(OutputNet)
+                PetriNetBase.Place welsatroPlace = new PetriNetBase.Place(OutputNet)
                 {
                     InitialTokenCount = place.InitialMarking,
                     Id = place.Id,
@@ -59,7 +59,7 @@ namespace WELSATRO.Analysis.PetriNet.DecisionDiagram
 
             foreach (ITransition transition in InputNet.Transitions)
             {
-                Transition welsatroTransition = new Transition(OutputNet)
+                PetriNetBase.Transition welsatroTransition = new PetriNetBase.Transition(OutputNet)
                 {
                     Distrib = new Distribution(Distribution.DistributionType.Deterministic, transition.RateOrWeight),
                     Id = transition.Id,

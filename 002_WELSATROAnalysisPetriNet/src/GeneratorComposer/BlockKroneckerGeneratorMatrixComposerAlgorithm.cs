@@ -5,7 +5,6 @@ using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
 using WELSATRO.Analysis.PetriNet.MacroStates;
 using WELSATRO.Analysis.PetriNet.StateSpace;
-using Numbers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -204,7 +203,7 @@ namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
                                     blocks[m, n] = this.OutputBufferProvider.GetSparseMatrix<double>(nStatesInBlockRow, nStatesInBlockColumn);
                                 }
                             }
-                            tMatrices[transitionIndex] = Matrices.FromBlocks(blocks:blocks, transpose:false);
+                            tMatrices[transitionIndex] = Matrices.FromBlocks(blocks:blocks);
                         }
 
                         // And set the (rowId, columnId) element in the block equal to 1
@@ -481,7 +480,7 @@ namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
                 }
             }
 
-            this.GeneratorMatrix = Matrices.FromBlocks(blocks:blocks, transpose:false);
+            this.GeneratorMatrix = Matrices.FromBlocks(blocks:blocks);
 
             this.CancellationToken.ThrowIfCancellationRequested();
 
@@ -535,8 +534,8 @@ namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
 
             // Create macro-state transition matrix
             this.macroTransitionMatrix = Matrices.NewGeneralMatrix<HashSet<int>>(
-                rows: this.reachableToProduct.Count,
-                columns: this.reachableToProduct.Count);
+                rowLength: this.reachableToProduct.Count,
+                columnLength: this.reachableToProduct.Count);
 
             for (int i = 0; i < macroTransitionMatrix.Rows; i++)
             {

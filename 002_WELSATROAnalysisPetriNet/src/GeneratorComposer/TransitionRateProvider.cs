@@ -17,7 +17,7 @@ namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
 		/// </summary>
 		/// <param name="petriNet">The Petri net whose transition rates to use.</param>
 		/// <param name="sensitivityVariable">The sensitivity variable to use.</param>
-		public TransitionRateProvider(IPetriNet petriNet, string sensitivityVariable)
+		public TransitionRateProvider(IPetriNet petriNet, string sensitivityVariable = null)
 		{
 			// Rates are stored both by position and by id, so both overloads of
 			// IsTransitionRelevant can look them up directly.

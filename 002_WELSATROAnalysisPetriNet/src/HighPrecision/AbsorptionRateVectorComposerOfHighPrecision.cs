@@ -5,7 +5,6 @@ using WELSATRO.Analysis.Common.Math.Vector;
 using WELSATRO.Analysis.PetriNet.DecisionDiagram;
 using WELSATRO.Analysis.PetriNet.GeneratorComposer;
 using WELSATRO.Analysis.PetriNet.SymbolicStateSpace;
-using WELSATRO.Analysis.PetriNet.Transition;
 using PeterO.Numbers;
 using ZetaModelChecker.DecisionDiagrams.MDD;
 

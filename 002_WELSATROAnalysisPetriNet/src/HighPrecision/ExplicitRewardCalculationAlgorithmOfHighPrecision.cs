@@ -69,10 +69,10 @@ namespace WELSATRO.Analysis.PetriNet.HighPrecision
         protected override void DoExecute()
         {
             Dictionary<string, EFloat> sensitivityRewards = null;
+            // Empty without sensitivity variables, as the other reward calculators leave it.
+            RewardDerivates = new Dictionary<String, EFloat>();
             if (SensitivityVariables != null)
             {
-                RewardDerivates =
-                    new Dictionary<String, EFloat>(SensitivityVariables.Count);
                 sensitivityRewards = 
                     new Dictionary<string, EFloat>(SensitivityVariables.Count);
                 foreach (String v in SensitivityVariables)

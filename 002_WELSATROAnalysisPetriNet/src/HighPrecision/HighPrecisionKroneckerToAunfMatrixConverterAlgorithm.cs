@@ -58,7 +58,7 @@ namespace WELSATRO.Analysis.PetriNet.HighPrecision {
       if(sparse != matrix.Factors.Count) {
         IKroneckerMatrix<EFloat> remainingKroneckerMatrix
           = (IKroneckerMatrix<EFloat>) Matrices.KroneckerProduct(matrix.Factors.Skip(sparse));
-        Matrices.ToExplicit<EFloat>(
+        Matrices.ToExplicit(
           Matrices.KroneckerProduct(matrix.Factors.Take(sparse)), 
           sparseExplicitMatrix
         );
@@ -66,7 +66,7 @@ namespace WELSATRO.Analysis.PetriNet.HighPrecision {
       } else {
         // When every factor is extracted, the whole matrix is made explicit and no Kronecker part
         // remains.
-        Matrices.ToExplicit<EFloat>(matrix, sparseExplicitMatrix);
+        Matrices.ToExplicit(matrix, sparseExplicitMatrix);
         return sparseExplicitMatrix;
       }
     }

@@ -62,7 +62,7 @@ namespace WELSATRO.Analysis.PetriNet.HighPrecision {
         }
 
         // The weight of 1.0 is only a placeholder and is overwritten below by the evaluated rate.
-        Transition outputTransition = net.CreateTransition(transition.Id, transition.HierarchicalName, 1.0, FiringSemantic.Race, 1);
+        Transition outputTransition = net.CreateTransition(transition.Id, transition.HierarchicalName, 1.0, FiringSemantic.InfiniteServer, 1);
         outputTransition.RateFunction = distrib.RateLinearCombination;
 
         // evaluate into value for transition

@@ -9,7 +9,7 @@ namespace WELSATRO.Analysis.PetriNet.HighPrecision {
   /// derivative with respect to that variable.
   /// </summary>
   public class HighPrecisionTransitionRateProvider : BaseTransitionRateProvider<EFloat> {
-    public HighPrecisionTransitionRateProvider(IPetriNet petriNet, string sensitivityVariable) {
+    public HighPrecisionTransitionRateProvider(IPetriNet petriNet, string sensitivityVariable = null) {
       int numTransitions = petriNet.Transitions.Count;
       NumberOfTransitions = numTransitions;
       transitionRatesById = new System.Collections.Generic.Dictionary<string, EFloat>(numTransitions);

@@ -11,13 +11,13 @@ namespace WELSATRO.Analysis.PetriNet.Pnml
         private string[][] partitions;
 
         /// <summary>
-        /// Paths are relative to the working directory: models\&lt;model&gt;.pnml is required and
-        /// models\&lt;model&gt;.pt is optional.
+        /// Paths are relative to the working directory: models/&lt;model&gt;.pnml is required and
+        /// models/&lt;model&gt;.pt is optional.
         /// </summary>
         public GeneralModelProvider(string model)
         {
-            var pnmlFilePath = @"models\" + model + ".pnml";
-            var partitionsFilePath = @"models\" + model + ".pt";
+            var pnmlFilePath = Path.Combine("models", model + ".pnml");
+            var partitionsFilePath = Path.Combine("models", model + ".pt");
 
             petriNet = new PetriNetBase.PetriNet();
             PetriNetHelper.ReadEPNMLFromFile(pnmlFilePath, ref petriNet);

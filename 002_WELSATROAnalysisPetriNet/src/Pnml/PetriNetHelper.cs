@@ -51,7 +51,7 @@ namespace WELSATRO.Analysis.PetriNet.Pnml
         /// final group. For example, 10 places with k = 3 give groups of 3, 3, 3 and 1. k must be
         /// positive, since k = 0 makes the division throw.
         /// </summary>
-        public static string[][] AssembleKPartition(PetriNet net, int k)
+        public static string[][] AssembleKPartition(this PetriNet net, int k)
         {
             var places = net.GetNonVisualPlaces();
 

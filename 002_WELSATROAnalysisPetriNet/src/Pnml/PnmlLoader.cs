@@ -1,5 +1,4 @@
 using WELSATRO.Analysis.PetriNet.Rewards;
-using WELSATRO.Analysis.PetriNet.Sensitivity;
 using PetriNetBase;
 using PetriNetBase.CPN;
 using PetriNetBase.PNException;

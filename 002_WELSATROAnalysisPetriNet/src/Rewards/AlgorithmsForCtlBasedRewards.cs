@@ -3,19 +3,16 @@ using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.Common.PetriNet;
 using WELSATRO.Analysis.PetriNet.DecisionDiagram;
 using WELSATRO.Analysis.PetriNet.SymbolicStateSpace;
-using WELSATRO.Analysis.PetriNet.SymbolicStateSpace.Marking;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZetaModelChecker.DecisionDiagrams.DD;
 using ZetaModelChecker.DecisionDiagrams.MDD;
-using ZetaModelChecker.TemporalLogics;
 using ZetaModelChecker.TemporalLogics.Arithmetic.ExpressionTree;
 using ZetaModelChecker.TemporalLogics.Arithmetic.FunctionExtensions;
 using ZetaModelChecker.TemporalLogics.Arithmetic.Transformers;
 using ZetaModelChecker.TemporalLogics.Arithmetic.Transformers.Compiler;
 using ZetaModelChecker.TemporalLogics.Common.ExpressionTree;
-using ZetaModelChecker.TemporalLogics.Ctl.ExpressionTree;
 using Func = System.Func<int[], double[], double>;
 
 namespace WELSATRO.Analysis.PetriNet.Rewards
@@ -364,16 +361,6 @@ namespace WELSATRO.Analysis.PetriNet.Rewards
         public string RewardExpression { get; set; }
     }
 
-    public class StateBasedRewardConfiguration : RewardConfigurationBase
-    {
-        public StateBasedRewardConfiguration(string configurationName) : base(configurationName)
-        {
-            CtlBasedRewards = new List<CtlBasedReward>();
-        }
-
-        public List<CtlBasedReward> CtlBasedRewards { get; set; }
-    }
-
     /// <summary>
     /// Source and target predicates are shared by all selected transitions, and Function is scaled
     /// by each transition's rate.
@@ -390,26 +377,6 @@ namespace WELSATRO.Analysis.PetriNet.Rewards
         public string CtlTarget { get; set; }
         public string Function { get; set; }
         public HashSet<string> SelectedTransitionIds { get; set; }
-    }
-
-
-    /// <summary>
-    /// Stores the MDD of the matching states, the compiled reward function, and one derivative
-    /// function per sensitivity variable name.
-    /// </summary>
-    public class MddAndExpressionPair
-    {
-        public MddAndExpressionPair()
-        {
-            FunctionsForDerivates = new Dictionary<string, LambdaAndUpdater>();
-        }
-
-        public MDDGraph MddGraph { get; set; }
-
-        public DDNode<MDDEdge> MddRoot { get; set; }
-
-        public LambdaAndUpdater BasicFunction { get; set; }
-        public Dictionary<string, LambdaAndUpdater> FunctionsForDerivates { get; private set; }
     }
 
     /// <summary>
@@ -434,38 +401,6 @@ namespace WELSATRO.Analysis.PetriNet.Rewards
 
         public LambdaAndUpdater BasicFunction { get; set; }
         public Dictionary<string, LambdaAndUpdater> FunctionsForDerivates { get; private set; }
-    }
-
-    /// <summary>
-    /// Each configuration name can be set only once and never to null; getting an unknown name
-    /// returns null instead of throwing.
-    /// </summary>
-    public class StateMddAndExpressionCache
-    {
-        private readonly Dictionary<string, List<MddAndExpressionPair>> cache = new Dictionary<string, List<MddAndExpressionPair>>();
-
-
-        public List<MddAndExpressionPair> this[string configurationName]
-        {
-            get
-            {
-                if (!cache.ContainsKey(configurationName))
-                {
-                    return null;
-                }
-
-                return cache[configurationName];
-            }
-            set
-            {
-                if (value == null || cache.ContainsKey(configurationName))
-                {
-                    throw new InvalidOperationException();
-                }
-
-                cache[configurationName] = value;
-            }
-        }
     }
 
     /// <summary>

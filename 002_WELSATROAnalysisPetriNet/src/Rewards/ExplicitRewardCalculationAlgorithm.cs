@@ -71,9 +71,10 @@ namespace WELSATRO.Analysis.PetriNet.Rewards
             // Reused per state as scratch space so the per-variable sums need no new dictionary
             // each iteration.
             Dictionary<string, double> currentTransitionDerivatives = null;
+            // Empty without sensitivity variables, as the other reward calculators leave it.
+            RewardDerivates = new Dictionary<string, double>();
             if (SensitivityVariables != null)
             {
-                RewardDerivates = new Dictionary<string, double>(SensitivityVariables.Count);
                 currentTransitionDerivatives = new Dictionary<string, double>(SensitivityVariables.Count);
                 foreach (string s in SensitivityVariables)
                 {

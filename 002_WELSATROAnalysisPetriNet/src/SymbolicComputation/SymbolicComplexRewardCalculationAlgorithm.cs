@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using WELSATRO.Analysis.Common.Algorithm;
 using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.PetriNet.Rewards;
-using ZetaModelChecker.TemporalLogics;
 using ZetaModelChecker.TemporalLogics.Arithmetic;
 using ZetaModelChecker.TemporalLogics.Arithmetic.FunctionExtensions;
 using ZetaModelChecker.TemporalLogics.Arithmetic.Transformers;

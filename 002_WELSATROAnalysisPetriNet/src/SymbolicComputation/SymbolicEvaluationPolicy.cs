@@ -8,6 +8,25 @@ namespace WELSATRO.Analysis.PetriNet.SymbolicComputation
         None,
         Minimal,
         Normal,
-        Aggressive
+        Aggressive,
+
+        // The names the symbolic classes use, each for the level it plays: reducing the final
+        // results only, also the diagonal entries or partial sums, and every entry at every step.
+        Simplify = Minimal,
+        FinalReduction = Minimal,
+        Once = Minimal,
+        ExtraReductions = Minimal,
+        SimplifyCheck = Normal,
+        PreliminaryReduction = Normal,
+        Eagerly = Normal,
+        ReduceDiagonalExpressions = Normal,
+        ReduceExpressions = Normal,
+        TakeCarePartial = Normal,
+        SimplifyCheckFast = Aggressive,
+        AllowTotalExplosion = Aggressive,
+        Maximum = Aggressive,
+        ReduceAllExpressions = Aggressive,
+        ReduceResults = Aggressive,
+        TakeCareComputation = Aggressive
     }
 }

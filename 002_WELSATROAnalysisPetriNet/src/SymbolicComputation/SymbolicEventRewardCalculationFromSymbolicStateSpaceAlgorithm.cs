@@ -9,7 +9,6 @@ using WELSATRO.Analysis.PetriNet.Rewards;
 using WELSATRO.Analysis.PetriNet.SymbolicStateSpace;
 using ZetaModelChecker.DecisionDiagrams.DD;
 using ZetaModelChecker.DecisionDiagrams.MDD;
-using ZetaModelChecker.TemporalLogics;
 using ZetaModelChecker.TemporalLogics.Arithmetic;
 using ZetaModelChecker.TemporalLogics.Arithmetic.FunctionExtensions;
 using ZetaModelChecker.TemporalLogics.Arithmetic.Transformers;

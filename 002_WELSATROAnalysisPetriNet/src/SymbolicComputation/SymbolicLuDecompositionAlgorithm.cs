@@ -118,8 +118,8 @@ namespace WELSATRO.Analysis.PetriNet.SymbolicComputation
 			ProgressReporter.ReportMessage(ReportMessageLevel.Info, "Doolittle LU decomposition completed.");
 
 			// extract L and U
-            UMatrix = Matrix.GetPartial(PartialMask.LowerStrict);
-            LMatrix = Matrices.LinearCombination(Matrix.Rows, Matrix.Columns, new[] { Matrix.GetPartial(PartialMask.Upper).WithWeight(1.0), Matrices.Identity<Expression>(Matrix.Rows).WithWeight(1.0) });
+            UMatrix = Matrix.GetPartial(PartialMask.UpperTriangular);
+            LMatrix = Matrices.LinearCombination(Matrix.Rows, Matrix.Columns, new[] { Matrix.GetPartial(PartialMask.StrictLowerTriangular).WithWeight(1.0), Matrices.Identity<Expression>(Matrix.Rows).WithWeight(1.0) });
 		}
 
 
@@ -197,8 +197,8 @@ namespace WELSATRO.Analysis.PetriNet.SymbolicComputation
 			ProgressReporter.ReportMessage(ReportMessageLevel.Info, "Crout LU decomposition completed.");
 
 			// extract L and U
-			LMatrix = Matrix.GetPartial(PartialMask.UpperStrict);
-			UMatrix = Matrices.LinearCombination(Matrix.Rows, Matrix.Columns, new[] { Matrix.GetPartial(PartialMask.Lower).WithWeight(1.0), Matrices.Identity<Expression>(Matrix.Rows).WithWeight(1.0) });
+			LMatrix = Matrix.GetPartial(PartialMask.LowerTriangular);
+			UMatrix = Matrices.LinearCombination(Matrix.Rows, Matrix.Columns, new[] { Matrix.GetPartial(PartialMask.StrictUpperTriangular).WithWeight(1.0), Matrices.Identity<Expression>(Matrix.Rows).WithWeight(1.0) });
 		}
 
 		protected override void DoExecute()

@@ -5,7 +5,6 @@ using WELSATRO.Analysis.Common.Algorithm;
 using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
-using ZetaModelChecker.TemporalLogics;
 using ZetaModelChecker.TemporalLogics.Arithmetic;
 using ZetaModelChecker.TemporalLogics.Common.ExpressionTree;
 

@@ -9,7 +9,6 @@ using WELSATRO.Analysis.PetriNet.DecisionDiagram;
 using WELSATRO.Analysis.PetriNet.GeneratorComposer;
 using WELSATRO.Analysis.PetriNet.Rewards;
 using WELSATRO.Analysis.PetriNet.SymbolicStateSpace;
-using ZetaModelChecker.TemporalLogics;
 using ZetaModelChecker.TemporalLogics.Arithmetic;
 using ZetaModelChecker.TemporalLogics.Arithmetic.FunctionExtensions;
 using ZetaModelChecker.TemporalLogics.Arithmetic.Transformers;

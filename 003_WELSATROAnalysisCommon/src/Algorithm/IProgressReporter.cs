@@ -40,7 +40,7 @@ namespace WELSATRO.Analysis.Common.Algorithm {
 
         void ReportPercentage(double percentage);
 
-        void ReportMessage(ReportMessageLevel level, string formatString, params object[] formatParams);
+        void ReportMessage(ReportMessageLevel level, string formatString = "", params object[] formatParams);
 
         void ReportFailure(long elapsedMilliseconds);
 

@@ -25,7 +25,9 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 
         public override EFloat GetWeight(long n)
         {
-            // Below Start the complementary tail probability is taken as exactly 1.
+            // Weights hold P(N >= n), so P(N > n) is read at n + 1. Below Start the complementary
+            // tail probability is taken as exactly 1.
+            n++;
             if (n < this.Start) 
             {
                 return EFloat.One;
@@ -42,6 +44,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
         {
             EFloat result = EFloat.Zero;
             EFloat leftTailAdjustment = EFloat.Zero;
+            n++;
             if (n < Start)
             {
                 // Each index skipped below Start adds 1 to the sum, since each of those weights is

@@ -85,10 +85,10 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 // ResultDistribution is the same vector as InitialDistribution.
                 Vectors.Set(uprev, InitialDistribution);
 
-                if (weights.LeftTruncation == 0)
+                if (weights.LeftTruncation <= 0)
                 {
-                    // The term for step 0 counts only when the left truncation point is 0.
-                    // Otherwise accumulation starts from zero.
+                    // The term for step 0 counts only when the left truncation point is 0, or -1
+                    // where nothing is truncated. Otherwise accumulation starts from zero.
                     uprev.Scale(weights.GetWeight(0).ToDouble(), ResultDistribution);
                 }
                 else

@@ -48,8 +48,9 @@ namespace WELSATRO.Analysis.Markovian.Transient
 		/// </summary>
 		public override double GetWeight(long n)
 		{
-			// Weights hold Pr(X >= n), not Pr(X = n). Below Start this is taken as 1, and above
-			// End as 0.
+			// The power n is weighted with Pr(X > n) = Pr(X >= n + 1). Weights hold Pr(X >= n),
+			// not Pr(X = n). Below Start this is taken as 1, and above End as 0.
+			n++;
 			if (n < this.Start)
 			{
 				return 1;
@@ -71,6 +72,9 @@ namespace WELSATRO.Analysis.Markovian.Transient
 			// left with no right truncation but right with left truncation.
 			var tWeight = 0.0;
 			var tAdd = 0.0;
+
+			// The sum of the weights Pr(X > j) from n on is the sum of Pr(X >= j) from n + 1 on.
+			n++;
 
 			// Each index below Start contributes a weight of 1. For example, Start 5 and n 2 add
 			// 3.

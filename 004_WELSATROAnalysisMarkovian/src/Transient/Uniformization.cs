@@ -62,8 +62,9 @@ namespace WELSATRO.Analysis.Markovian.Transient {
                 var normalizationVector = bufferProvider.GetCompatibleVector<double>(oldDistribution);
 
                 Vectors.Set(transientDistribution, this.InitialDistribution);
-                // The zeroth power only contributes when the left truncation point is zero.
-                if (uw.LeftTruncation == 0) {
+                // The zeroth power only contributes when the left truncation point is zero, or -1
+                // where nothing is truncated.
+                if (uw.LeftTruncation <= 0) {
                     transientDistribution.Scale(uw.GetWeight(0), this.ResultDistribution);
                 } else {
                     this.ResultDistribution.Clear();

@@ -112,11 +112,11 @@ namespace WELSATRO.Analysis.Common.Math.Vector {
 			return new ConstantVector<T>(OperationContext.Default, length, value);
 		}
 
-		public static IVector<double> Identity(long length, long nonzeroIndex) {
+		public static IVector<double> Identity(long length, long nonzeroIndex = 0) {
 			return new IdentityVector(OperationContext.Default, length, nonzeroIndex);
 		}
 
-		public static IVector<EFloat> IdentityOfHighPrecision(long length, long nonzeroIndex) {
+		public static IVector<EFloat> IdentityOfHighPrecision(long length, long nonzeroIndex = 0) {
 			return new IdentityVectorOfHighPrecision(OperationContext.Default, length, nonzeroIndex);
 		}
 		
