@@ -135,23 +135,8 @@ namespace MDDAnalysisComponent.DecDiagPackage.MDDPackage
 
         private sealed class ReferenceArrayComparer : IEqualityComparer<MDDNode[]>
         {
-            public bool Equals(MDDNode[] x, MDDNode[] y)
-            {
-                if (x.Length != y.Length)
-                {
-                    return false;
-                }
-
-                for (int i = 0; i < x.Length; i++)
-                {
-                    if (!ReferenceEquals(x[i], y[i]))
-                    {
-                        return false;
-                    }
-                }
-
-                return true;
-            }
+            public bool Equals(MDDNode[] x, MDDNode[] y) =>
+                ((ReadOnlySpan<MDDNode>)x).SequenceEqual(y, ReferenceEqualityComparer.Instance);
 
             public int GetHashCode(MDDNode[] array)
             {

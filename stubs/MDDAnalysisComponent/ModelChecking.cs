@@ -224,18 +224,15 @@ namespace MDDAnalysisComponent.Truc.OperationData.ModelChecking
             }
         }
 
-        private bool Compare(int a, int b)
+        private bool Compare(int a, int b) => Operator switch
         {
-            switch (Operator)
-            {
-                case "<": return a < b;
-                case "<=": return a <= b;
-                case ">": return a > b;
-                case ">=": return a >= b;
-                case "!=": return a != b;
-                default: return a == b;
-            }
-        }
+            "<" => a < b,
+            "<=" => a <= b,
+            ">" => a > b,
+            ">=" => a >= b,
+            "!=" => a != b,
+            _ => a == b,
+        };
 
         /// <summary>
         /// E[f U g] (least fixpoint, backwards from g through f); A[f U g] counts the successors

@@ -268,7 +268,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner.Mtff
                     // Re-simplifies every probability computed so far on each pass, not only the
                     // current one.
                     if (policy >= SymbolicEvaluationPolicy.Once)
-                        for (var k = 0; k < FailureProbabilities.Length; k++)
+                        for (var k = 0; k <= i; k++)
                         {
                             FailureProbabilities[k] = reduce(FailureProbabilities[k]);
                         }

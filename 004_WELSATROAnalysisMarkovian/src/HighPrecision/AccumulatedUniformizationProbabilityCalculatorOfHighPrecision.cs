@@ -70,11 +70,11 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
         protected override void PostProcessWeights(EFloat[] tWeights, long tStart, long tSize, EFloat totalWeight)
         {
             // leftTail starts as the mass strictly before Start. For i below Mean the weight is 1
-            // minus the mass up to i-1, divided by W.
+            // minus the mass up to i-1 divided by W.
             EFloat leftTail = LeftTailCdf.Subtract(tWeights[Start - tStart], precisionContext);
             for (long i = this.Start; i < this.Mean; ++i)
             {
-                Weights[i - Start] = EFloat.One.Subtract(leftTail, precisionContext).Divide(totalWeight, precisionContext);
+                Weights[i - Start] = EFloat.One.Subtract(leftTail.Divide(totalWeight, precisionContext), precisionContext);
                 leftTail = leftTail.Add(tWeights[i - tStart], precisionContext);
             }
 

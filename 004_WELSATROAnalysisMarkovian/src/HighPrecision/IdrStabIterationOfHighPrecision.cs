@@ -186,7 +186,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 					}
 					// Subtracting the mean makes the coordinates of each shadow vector sum to
 					// zero, e.g. the values 3 and 1 become 1 and -1.
-					shadowSpaceVectors[i].Add(Vectors.Constant(InitialGuess.Length, coordinatesSum.Negate(PrecisionContext).Divide(EFloat.FromInt64(InitialGuess.Length))));
+					shadowSpaceVectors[i].Add(Vectors.Constant(InitialGuess.Length, coordinatesSum.Negate(PrecisionContext).Divide(EFloat.FromInt64(InitialGuess.Length), PrecisionContext)));
 					for (int k = 0; k < i; k++)
 					{
 						// making orthogonal to others

@@ -139,14 +139,14 @@ namespace WELSATRO.Analysis.Markovian.Transient {
                         }
                     }
 
-                    // Rotates the buffers so the accepted result and its derivative become the new
-                    // y and yp.
-                    var x = yt;
-                    yt = y;
+                    // Rotates the buffers so the accepted result (in ypt) and its derivative (in
+                    // yt) become the new y and yp.
+                    var x = ypt;
+                    ypt = y;
                     y = x;
 
-                    var xp = ypt;
-                    ypt = yp;
+                    var xp = yt;
+                    yt = yp;
                     yp = xp;
                 }
 
