@@ -10,8 +10,9 @@ using WELSATRO.Analysis.SimpleWorkflowRunner.Observer;
 namespace WELSATRO.Analysis.SimpleWorkflowRunner.API
 {
     /// <summary>
-    /// The entry points that load the net from a file or from PNML text and then run the net
-    /// overload. A net that can't be loaded gives a result with only the error message.
+    /// The entry points that check the configuration, load the net from a file or from PNML text
+    /// and then run the net overload. A configuration that Check refuses or a net that can't be
+    /// loaded gives a result with only the error message.
     /// </summary>
     public partial class RewardWorkflow
     {
@@ -25,6 +26,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner.API
             PetriNetBase.PetriNet net;
             try
             {
+                configuration.Check(rewardOptions);
                 net = PetriNetHelper.LoadPetriNetFromFile(fileName);
             }
             catch (Exception e)
@@ -65,6 +67,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner.API
             PetriNetBase.PetriNet net;
             try
             {
+                configuration.Check(rewardOptions);
                 net = PetriNetHelper.LoadPetriNetFromXml(pnmlContent);
             }
             catch (Exception e)
