@@ -155,10 +155,10 @@ namespace WELSATRO.Analysis.Example
         }
 
         private static List<StateBasedRewardConfiguration> StateRewards(PetriNetBase.PetriNet net, IList<string> names) =>
-            net.StateRewardConfigurationCollection.Where(r => names.Contains(r.ConfigurationName)).Select(r => r.Map()).ToList();
+            PetriNetHelper.MapStateRewards(net.StateRewardConfigurationCollection.Where(r => names.Contains(r.ConfigurationName)));
 
         private static List<RewardBasedRewardConfiguration> ComplexRewards(PetriNetBase.PetriNet net, IList<string> names) =>
-            net.ComplexRewardConfigurationCollection.Where(r => names.Contains(r.ConfigurationName)).Select(r => r.Map()).ToList();
+            PetriNetHelper.MapComplexRewards(net.ComplexRewardConfigurationCollection.Where(r => names.Contains(r.ConfigurationName)));
 
         private static string[] List(string text) => string.IsNullOrEmpty(text) ? new string[0] : text.Split(',');
 
