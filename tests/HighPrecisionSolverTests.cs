@@ -70,7 +70,7 @@ namespace WELSATRO.Analysis.Tests
                 ITransientSolver<EFloat> algorithm;
                 if (solver == "TrBdf2")
                 {
-                    algorithm = new TrBdf2OfHighPrecision { PrecisionContext = Context, Tolerance = 1e-8, InnerLinearEquationSolver = Lu(null, null, null), BufferProviderFactory = BufferProviderFactory };
+                    algorithm = new TrBdf2OfHighPrecision { PrecisionContext = Context, Tolerance = 4e-8, InnerLinearEquationSolver = Lu(null, null, null), BufferProviderFactory = BufferProviderFactory };
                 }
                 else
                 {

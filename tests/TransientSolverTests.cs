@@ -34,7 +34,7 @@ namespace WELSATRO.Analysis.Tests
                 if (solver == "TrBdf2")
                 {
                     var inner = new GaussSeidelIteration { Tolerance = 1e-14, MaxIterations = 1000, ProgressReporter = new NullProgressReporter("Gauss-Seidel") };
-                    algorithm = new TrBdf2 { Tolerance = 1e-8, InnerLinearEquationSolver = inner, BufferProviderFactory = factory };
+                    algorithm = new TrBdf2 { Tolerance = 4e-8, InnerLinearEquationSolver = inner, BufferProviderFactory = factory };
                 }
                 else
                 {

@@ -221,7 +221,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 // caller's vector.
                 if (result != ResultDistribution)
                 {
-                    Vectors.Set(result, ResultDistribution);
+                    Vectors.Set(ResultDistribution, result);
                 }
             }
         }

@@ -153,7 +153,7 @@ namespace WELSATRO.Analysis.Markovian.Transient {
                 // After an odd number of swaps the result sits in a pooled buffer and must be
                 // copied into InitialDistribution.
                 if (!ReferenceEquals(y, this.ResultDistribution)) {
-                    Vectors.Set(y, this.ResultDistribution);
+                    Vectors.Set(this.ResultDistribution, y);
                 }
             }
         }
