@@ -47,10 +47,11 @@ namespace WELSATRO.Analysis.Example
         {
             string command = args[0];
             string model = args[1];
+            var net = PetriNetHelper.LoadPetriNetFromFile(model);
 
             if (command == "rewards")
             {
-                var configuration = WorkflowUtils.LoadConfigurationFromCSV(args[2]);
+                var configuration = Configuration(args[2], net);
                 var options = List(args[3]).Select(r => new RewardOptions
                 {
                     ConfigurationName = r,
@@ -63,14 +64,13 @@ namespace WELSATRO.Analysis.Example
                 return Print(result.AnalysisResults, result.ErrorMessage);
             }
 
-            var net = PetriNetHelper.LoadPetriNetFromFile(model);
             var reporter = new ConsoleProgressReporter("Analysis", ReportMessageLevel.Warning);
             IWorkflowFactory factory;
             switch (command)
             {
                 case "highprecision":
                 {
-                    var configuration = WorkflowUtils.LoadConfigurationFromCSV(args[2]);
+                    var configuration = Configuration(args[2], net);
                     var rewards = List(args[3]);
                     configuration.Check(rewards.Select(r => new RewardOptions { ConfigurationName = r, Instantaneous = true }).ToList());
                     factory = new HighPrecisionAnalysisWorkflowFactory(net, configuration,
@@ -111,7 +111,7 @@ namespace WELSATRO.Analysis.Example
                     IWorkflow workflow;
                     if (command == "interval")
                     {
-                        var configuration = WorkflowUtils.LoadConfigurationFromCSV(args[2]);
+                        var configuration = Configuration(args[2], net);
                         configuration.Check(rewards.Select(r => new RewardOptions { ConfigurationName = r, Instantaneous = true }).ToList());
                         var analysis = new AnalysisWorkflowFactory(net, configuration,
                             StateRewards(net, rewards), new List<StateBasedRewardConfiguration>(),
@@ -152,6 +152,21 @@ namespace WELSATRO.Analysis.Example
             }
 
             return 0;
+        }
+
+        /// <summary>
+        /// The CSV format has no field for partitions, so the host hands them in: one place a part,
+        /// as SymbolicSteadyStateWorkflow does, when a block Kronecker generator is asked for.
+        /// </summary>
+        private static IAnalysisConfiguration Configuration(string file, PetriNetBase.PetriNet net)
+        {
+            var configuration = WorkflowUtils.LoadConfigurationFromCSV(file);
+            if (configuration.GeneratorType == GeneratorType.BlockKronecker)
+            {
+                configuration.Partitions = PetriNetHelper.AssembleKPartition(net, 1);
+            }
+
+            return configuration;
         }
 
         private static List<StateBasedRewardConfiguration> StateRewards(PetriNetBase.PetriNet net, IList<string> names) =>
