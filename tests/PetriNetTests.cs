@@ -222,7 +222,7 @@ namespace WELSATRO.Analysis.Tests
             var lines = new List<string>();
             lines.AddRange(net.GetPlaces().Select(p => Invariant($"place {p.Id} {p.Name} {p.InitialTokenCount}")));
             lines.AddRange(net.GetTransitions().Select(t => $"transition {t.Id} {t.Name} {t.Distrib.RateLinearCombination}"));
-            lines.AddRange(net.GetNonVisualEdges().Select(e => Invariant($"arc {e.Source.Id} {e.Target.Id} {e.Weight} {e.Inhibitor}")));
+            lines.AddRange(net.GetNonVisualEdges().Select(e => Invariant($"arc {e.RealSource.Id} {e.RealTarget.Id} {e.Weight} {e.Inhibitor}")));
             lines.AddRange(net.StateRewardConfigurationCollection.Select(r => $"reward {r.ConfigurationName} "
                 + $"ctl[{string.Join(",", r.CtlBasedRewards.Select(c => c.CtlExpression + ":" + c.RewardExpression))}] "
                 + $"place[{string.Join(",", r.PlaceRateRewards.Select(e => Invariant($"{e.ElementId}*{e.ScaleFactor}")))}] "

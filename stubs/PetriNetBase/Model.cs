@@ -159,7 +159,8 @@ namespace PetriNetBase
         internal Edge(PetriNet net) : base(net) => Weight = 1;
 
         /// <summary>
-        /// Reads id, @source, @target (looked up in nodes; null if unknown), inscription/text
+        /// Reads id, @source, @target (looked up in nodes, then in net, which holds the reference
+        /// places of a page; null if unknown), inscription/text
         /// (default 1) and toolspecific/arctype ("inhibitor").
         /// </summary>
         public Edge(PetriNet net, XmlNode node, Dictionary<string, Node> nodes) : this(net)
@@ -170,8 +171,8 @@ namespace PetriNetBase
                 GetNewID();
             }
 
-            Source = Lookup(nodes, node.Attributes["source"]?.Value);
-            Target = Lookup(nodes, node.Attributes["target"]?.Value);
+            Source = Lookup(net, nodes, node.Attributes["source"]?.Value);
+            Target = Lookup(net, nodes, node.Attributes["target"]?.Value);
             string weight = XmlHelper.GetChildText(node, "inscription");
             Weight = string.IsNullOrEmpty(weight) ? 1 : int.Parse(weight, CultureInfo.InvariantCulture);
             string arcType = XmlHelper.GetToolspecificNode(node.ChildNodes)?["arctype"]?.InnerText.Trim();
@@ -208,8 +209,8 @@ namespace PetriNetBase
             writer.WriteEndElement();
         }
 
-        private static Node Lookup(Dictionary<string, Node> nodes, string id) =>
-            id != null && nodes.TryGetValue(id, out Node node) ? node : null;
+        private static Node Lookup(PetriNet net, Dictionary<string, Node> nodes, string id) =>
+            id != null && (nodes.TryGetValue(id, out Node node) || net.GetNodeById(id, out node)) ? node : null;
     }
 
     /// <summary>Drawn link from a place to the coarse transition of a subnet that references it.</summary>
