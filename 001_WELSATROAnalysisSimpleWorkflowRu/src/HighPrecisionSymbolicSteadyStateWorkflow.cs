@@ -564,6 +564,8 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                 stopwatch.Stop();
 
                 progressReporter.ReportCompletion(stopwatch.ElapsedMilliseconds);
+
+                CompletionTimeInMilliseconds = stopwatch.ElapsedMilliseconds;
             }
             catch (OperationCanceledException)
             {
