@@ -416,9 +416,10 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                 IsSuccessful = true;
 
                 stopwatch.Stop();
-                // On success the elapsed time goes only to the reporter.
-                // CompletionTimeInMilliseconds is assigned only in the catch blocks.
+                // On success the elapsed time goes to the reporter and to
+                // CompletionTimeInMilliseconds.
                 progressReporter.ReportCompletion(stopwatch.ElapsedMilliseconds);
+                CompletionTimeInMilliseconds = stopwatch.ElapsedMilliseconds;
             }
             catch (OperationCanceledException)
             {
