@@ -15,10 +15,10 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner.VariableIntervals {
         public double To { get; }
 
         /// <summary>
-        /// With NumberOfMeasurePoints 1 there are zero subintervals, so the division gives infinity
-        /// or NaN; with 5 points from 0 to 1 the step is 0.25.
+        /// With NumberOfMeasurePoints 1 there are zero subintervals and the step is 0, so the one
+        /// point is From; with 5 points from 0 to 1 the step is 0.25.
         /// </summary>
-        public double StepSize => IntervalSize / NumberOfSubintervals;
+        public double StepSize => NumberOfSubintervals == 0 ? 0 : IntervalSize / NumberOfSubintervals;
         public double IntervalSize => To - From;
         public long NumberOfSubintervals => NumberOfMeasurePoints - 1;
         public long NumberOfMeasurePoints { get; }
