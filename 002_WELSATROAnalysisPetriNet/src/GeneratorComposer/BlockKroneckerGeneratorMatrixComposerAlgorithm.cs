@@ -278,10 +278,10 @@ namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
                                 int toMS = (int) toMSi[i];
 
                                 // A component counts as the sole changing component only if its
-                                // macro state changes and its block is not identity. A second such
+                                // block is not identity. A second such
                                 // component clears the index and ends the scan, sending the
                                 // transition down the general Kronecker path.
-                                if (fromMS != toMS && !tMatrices[transitionIndex].GetBlock(fromMS, toMS).IsIdentity)
+                                if (!tMatrices[transitionIndex].GetBlock(fromMS, toMS).IsIdentity)
                                 {
                                     // Assess whether this is the first
                                     if (intraTComponentIndex == -1)
@@ -295,7 +295,7 @@ namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
                             }
                         }
 
-                        // Exactly one component changes macro state here, so the rate is
+                        // Exactly one component acts with a non-identity block here, so the rate is
                         // accumulated into that component's rate matrix rather than building a
                         // full Kronecker product per transition. The accumulated matrices are
                         // expanded with identities in the self-loop section.
