@@ -212,11 +212,11 @@ namespace WELSATRO.Analysis.PetriNet.HighPrecision
                             {
                                 int fromMacro = (int)fromMacroStateIndices[component];
                                 int toMacro = (int)toMacroStateIndices[component];
-                                // A component "anomalous" here changes macro state with a
-                                // non-identity block. Exactly one such component lets the
+                                // A component "anomalous" here has a non-identity block, whether
+                                // or not its macro state changes. Exactly one such component lets the
                                 // transition go into a per-component accumulator; two or more
                                 // reset to -1 and fall through to the full Kronecker product.
-                                if (fromMacro != toMacro && !repo[transitionId].GetBlock(fromMacro, toMacro).IsIdentity)
+                                if (!repo[transitionId].GetBlock(fromMacro, toMacro).IsIdentity)
                                 {
                                     if (anomalousComponent == -1)
                                     {
