@@ -392,11 +392,16 @@ namespace WELSATRO.Analysis.PetriNet.HighPrecision
                 return;
 
 
+            // the rate enters as a 1 by 1 factor so that it keeps its full precision
+            var rateFactor = OutputBufferProvider.GetSparseMatrix<EFloat>(1, 1);
+            rateFactor[0, 0] = TransitionRateProvider[transitionIndex];
+            factors.Add(rateFactor);
+
             // compose the final matrix
             var resultTerm = GetTerm(factors);
             
             // add weighted product of the factors
-            terms.Add(resultTerm.WithWeight(TransitionRateProvider[transitionIndex].ToDouble()));
+            terms.Add(resultTerm.WithWeight(1.0));
             }
 
         /// <summary>
