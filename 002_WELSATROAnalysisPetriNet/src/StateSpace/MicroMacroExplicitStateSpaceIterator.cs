@@ -101,7 +101,7 @@ namespace WELSATRO.Analysis.PetriNet.StateSpace
             if (this.currentProductMacroState == -1)
             {
                 // Finds the first reachable product macro state. If none is reachable,
-                // currentProductMacroState stays -1 and the call below receives -1.
+                // currentProductMacroState stays -1 and false is returned.
                 for (int productMacroStateIndex = this.currentProductMacroState + 1; 
                     productMacroStateIndex < this.macroStateSpaceReachability.Length; 
                     productMacroStateIndex++)
@@ -113,8 +113,12 @@ namespace WELSATRO.Analysis.PetriNet.StateSpace
                     }
                 }
 
-                // The first call always returns true; it is the only path that does not also check
-                // for exhaustion.
+                if (this.currentProductMacroState == -1)
+                {
+                    return false;
+                }
+
+                // The first call returns true whenever a reachable product macro state exists.
                 this.SetFirstStateOfProductMacroState(this.currentProductMacroState);
                 this.CurrentState++;
                 return true;
