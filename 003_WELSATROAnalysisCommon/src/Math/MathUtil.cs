@@ -29,7 +29,10 @@ namespace WELSATRO.Analysis.Common.Math
         internal static void KahanSum(EFloat value, EContext context, ref EFloat accum, ref EFloat c)
         {
             // Each step is rounded to the given context.
-            accum = accum.Add(value, context);
+            EFloat y = value.Subtract(c, context);
+            EFloat t = accum.Add(y, context);
+            c = t.Subtract(accum, context).Subtract(y, context);
+            accum = t;
         }
 
         // Computes the prefix sum of the given array
