@@ -290,11 +290,15 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
 
         public static IMatrix<T> Null<T>(long rows, long columns)
         {
-            // EFloat gets EFloat.Zero as its fill value because default(EFloat) is null; other
-            // types use default(T), e.g. 0.0 for double.
+            // EFloat and expression matrices get an explicit zero as their fill value because
+            // default(T) is null for these types; other types use default(T), e.g. 0.0 for double.
             if (typeof (T) == typeof (EFloat))
             {
                 return (IMatrix<T>)(object)new NullMatrix<EFloat>(OperationContext.Default, rows, columns, EFloat.Zero);
+            }
+            else if (typeof (T) == typeof (Expression))
+            {
+                return (IMatrix<T>)(object)new NullMatrix<Expression>(OperationContext.Default, rows, columns, Precision.Context == null ? ConstantZero.Instance : (Expression)ConstantBigZero.Instance);
             }
             else
             {
