@@ -70,13 +70,13 @@ namespace WELSATRO.Analysis.Common.Math.Matrix
         }
 
         /// <summary>
-        /// The view size is rowLength by columnLength, whatever the stride. It always uses the
-        /// default null value, not nullValue.
+        /// The view size is rowLength by columnLength, whatever the stride. It keeps the same
+        /// nullValue as this matrix.
         /// </summary>
         public override IMatrix<T> GetPartial(long rowStartIndex, long columnStartIndex, long rowLength,
                                               long columnLength, long rowStride = 1, long columnStride = 1)
         {
-            return Matrices.Null<T>(rowLength, columnLength);
+            return new NullMatrix<T>(OperationContext, rowLength, columnLength, nullValue);
         }
 
         /// <summary>
