@@ -159,7 +159,7 @@ namespace WELSATRO.Analysis.Common.Math.Operations.Implementation
         {
             long columnIndexInBlock;
             var blockBase = (IBlockMatrix<double>)@base;
-            var blockOperand = (IBlockVector<double>)operand;
+            var blockOperand = (operand as IBlockVector<double>) ?? operand.Split(blockBase.RowBlockLengths.ToArray());
             // This translates the global column into a block column plus an offset inside that
             // block. Only that block column is visited.
             int blockColumn = blockBase.GetColumnBlockIndex(columnIndex, out columnIndexInBlock);
