@@ -148,7 +148,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 
                     omega0 = t0.ScalarProduct(xh0).Divide(t0Norm, PrecisionContext);
 
-                    if (alpha0.Abs().CompareTo(underflowLimit) < 0)
+                    if (omega0.Abs().CompareTo(underflowLimit) < 0)
                     {
                         throw new BreakdownException("omega is zero", iteration + 1);
                     }
