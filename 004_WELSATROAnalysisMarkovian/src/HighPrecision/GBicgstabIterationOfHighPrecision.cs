@@ -89,6 +89,12 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
             // effectively left to CheckCompletionAndReport.
             EFloat tol = (Tolerance.HasValue ? EFloat.FromDouble((double)Tolerance) : EFloat.FromDouble(double.Epsilon));
             bool trivial = RightVector.L1Norm().CompareTo(tol) < 0;
+            // A zero right side with a zero initial guess is already solved; a zero starting
+            // residual cannot be normalized below.
+            if (trivial && InitialGuess.L1Norm().IsZero)
+            {
+                return;
+            }
             using (IBufferProvider bufferProvider = BufferProviderFactory.Make())
             {
                 IVector<EFloat>[][] d = new IVector<EFloat>[l + 1][];
