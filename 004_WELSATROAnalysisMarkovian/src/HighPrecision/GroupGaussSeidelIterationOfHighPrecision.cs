@@ -68,8 +68,10 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                         IVector<EFloat> rightVectorBlock = rightVector.GetBlock(blockRow);
                         // Keeps the old block values for relaxation and for the change measure,
                         // before the inner solver overwrites resultBlock.
-                        Vectors.Set(oldTemp, resultBlock);
-                        Vectors.Set(rhTemp, rightVectorBlock);
+                        IVector<EFloat> oldBlock = oldTemp.GetPartial(0, resultBlock.Length, 1);
+                        IVector<EFloat> rhBlock = rhTemp.GetPartial(0, rightVectorBlock.Length, 1);
+                        Vectors.Set(oldBlock, resultBlock);
+                        Vectors.Set(rhBlock, rightVectorBlock);
                         for (int blockColumn = 0; blockColumn < blockCount; blockColumn++)
                         {
                             if (blockRow != blockColumn)
@@ -79,14 +81,14 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                                 // x, so the contribution is taken from the transposed block
                                 // position.
                                 IMatrix<EFloat> matrixBlock = matrix.GetBlock(blockColumn, blockRow);
-                                matrixBlock.AccumulateMultiplyFromLeft(coefficients, rhTemp, EFloat.FromDouble(-1.0).ToDouble());
+                                matrixBlock.AccumulateMultiplyFromLeft(coefficients, rhBlock, EFloat.FromDouble(-1.0).ToDouble());
                             }
                         }
                         InnerLinearEquationSolver.Matrix = matrix.GetBlock(blockRow, blockRow);
                         InnerLinearEquationSolver.InitialGuess = resultBlock;
                         // The partial view hides the unused tail of the scratch buffer when this
                         // block is shorter than blockCapacity.
-                        InnerLinearEquationSolver.RightVector = rhTemp.GetPartial(0, rightVectorBlock.Length, 1);
+                        InnerLinearEquationSolver.RightVector = rhBlock;
                         InnerLinearEquationSolver.Execute();
                         // With Relaxation equal to 1 the solved values are kept as they are;
                         // otherwise x = w*new + (1 - w)*old, so for w = 1.5, old = 2 and new = 4
