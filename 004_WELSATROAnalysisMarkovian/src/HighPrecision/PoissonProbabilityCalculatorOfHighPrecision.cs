@@ -51,14 +51,14 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
             }
             else if (n <= Mean)
             {
-                // Below the mean, the tail is computed as 1 minus the left cumulative sum. Above
-                // it, the stored right tail is summed directly.
+                // Below the mean, the tail is computed as the total weight minus the left
+                // cumulative sum. Above it, the stored right tail is summed directly.
                 EFloat leftTailSum = LeftTailCdf;
-                for (long j = Start + 1; j <= n; j++)
+                for (long j = Start + 1; j < n; j++)
                 {
                     leftTailSum = leftTailSum.Add(Weights[j - Start], this.precisionContext);
                 }
-                return EFloat.One.Subtract(leftTailSum, this.precisionContext);
+                return NormalizationFactor.Subtract(leftTailSum, this.precisionContext);
             }
             else
             {
