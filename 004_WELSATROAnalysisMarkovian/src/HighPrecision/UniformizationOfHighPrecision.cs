@@ -89,7 +89,11 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 {
                     // The term for step 0 counts only when the left truncation point is 0, or -1
                     // where nothing is truncated. Otherwise accumulation starts from zero.
-                    uprev.Scale(weights.GetWeight(0).ToDouble(), ResultDistribution);
+                    var initialWeight = weights.GetWeight(0);
+                    for (long i = 0; i < uprev.Length; ++i)
+                    {
+                        ResultDistribution[i] = uprev[i].Multiply(initialWeight, PrecisionContext);
+                    }
                 }
                 else
                 {
@@ -100,8 +104,10 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 {
                     // ucurr = uprev * (I + Q/alpha). This is one step of the uniformized chain.
                     GeneratorMatrix.MultiplyFromLeft(uprev, ucurr);
-                    ucurr.Scale(alphaReciprocal.ToDouble());
-                    ucurr.Add(uprev, 1.0);
+                    for (long i = 0; i < ucurr.Length; ++i)
+                    {
+                        ucurr[i] = ucurr[i].Multiply(alphaReciprocal, PrecisionContext).Add(uprev[i], PrecisionContext);
+                    }
 
                     // check for premature termination
                     // 1-norm of the difference between successive vectors
@@ -130,7 +136,11 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                         {
                             message = string.Format("iteration {0} reached steady state (difference L1-norm={1:0.000E+00})", iteration, diff);
                             ProgressReporter.ReportMessage(ReportMessageLevel.Debug, message);
-                            ResultDistribution.Add(ucurr, weights.GetRightTailWeight(iteration).ToDouble());
+                            var tailWeight = weights.GetRightTailWeight(iteration);
+                            for (long i = 0; i < ucurr.Length; ++i)
+                            {
+                                ResultDistribution[i] = ResultDistribution[i].Add(ucurr[i].Multiply(tailWeight, PrecisionContext), PrecisionContext);
+                            }
                         }
                         break;
                     }
@@ -142,10 +152,13 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 
                     // Terms before the left truncation point carry negligible weight and are
                     // skipped.
-                    if (iteration > leftTruncation)
+                    if (iteration >= leftTruncation)
                     {
                         EFloat weight = weights.GetWeight(iteration);
-                        ResultDistribution.Add(uprev, weight.ToDouble());
+                        for (long i = 0; i < uprev.Length; ++i)
+                        {
+                            ResultDistribution[i] = ResultDistribution[i].Add(uprev[i].Multiply(weight, PrecisionContext), PrecisionContext);
+                        }
                     }
 
                     if ((iteration - 1) % step == 0)
