@@ -91,7 +91,7 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                     }
 
                     omega = vector6.ScalarProduct(vector5) / tt;
-                    if (Math.Abs(alpha) < double.Epsilon) {
+                    if (Math.Abs(omega) < double.Epsilon) {
                         throw new BreakdownException("omega is zero", iteration + 1);
                     }
 
