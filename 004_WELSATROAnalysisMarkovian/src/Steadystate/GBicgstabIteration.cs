@@ -70,9 +70,12 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
         /// </summary>
         [SuppressMessage("ReSharper", "InconsistentNaming")]
         protected override void DoExecute() {
-            // Computed but never read below; the main loop still runs and relies on
-            // CheckCompletionAndReport to stop.
-            bool returnImmediately = RightVector.L1Norm() < (Tolerance ?? double.Epsilon);
+            // A zero right side with a zero initial guess is already solved; a zero starting
+            // residual cannot be normalized below. Otherwise CheckCompletionAndReport stops the loop.
+            bool returnImmediately = RightVector == null || RightVector.L1Norm() < (Tolerance ?? double.Epsilon);
+            if (returnImmediately && InitialGuess.L1Norm() == 0) {
+                return;
+            }
 
             using(IBufferProvider bufferProvider = BufferProviderFactory.Make()) {
                 // the vectors r_0, A*r_0, A^2*r_0, ..., A^(l-1)*r_0
@@ -94,7 +97,7 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
 
                 // Initial residual r0 = b - A*x0, computed as a copy of b followed by accumulating
                 // -A*x0.
-                Vectors.Set(s_vectors[0], RightVector);
+                Vectors.Set(s_vectors[0], RightVector ?? Vectors.Constant(InitialGuess.Length, 0.0));
                 Matrix.AccumulateMultiplyFromLeft(InitialGuess, s_vectors[0], -1);
                 Vectors.Set(someVectors[0][0], s_vectors[0]);
                 // Fills the starting block with r0, A*r0, A^2*r0, ..., rescaling each power so
