@@ -22,8 +22,8 @@ namespace WELSATRO.Analysis.Markovian.Transient {
         }
 
         /// <summary>
-        /// Mass of the weights from n upward. Below the mean it is found as one minus the left
-        /// part, above the mean by summing from the right end, so that fewer terms are added.
+        /// Mass of the weights from n upward. Below the mean it is found as the total weight less
+        /// the left part, above the mean by summing from the right end, so that fewer terms are added.
         /// </summary>
         public override double GetRightTailWeight(long n) {
             if (n <= this.Start) {
@@ -38,11 +38,11 @@ namespace WELSATRO.Analysis.Markovian.Transient {
 
             if (n <= this.Mean) {
                 var sum = this.LeftTailCdf;
-                for (var i = this.Start + 1; i <= n; i++) {
+                for (var i = this.Start + 1; i < n; i++) {
                     sum += this.Weights[i - this.Start];
                 }
 
-                return 1.0 - sum;
+                return this.NormalizationFactor - sum;
             } else {
                 var sum = this.RightTailCdf;
                 for (var i = this.End - 1; i >= n; i--) {
