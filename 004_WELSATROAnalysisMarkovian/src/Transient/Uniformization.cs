@@ -105,7 +105,7 @@ namespace WELSATRO.Analysis.Markovian.Transient {
                     normalizationVector = transientDistribution;
                     transientDistribution = swapVector;
 
-                    if (iteration > leftTruncationPoint) {
+                    if (iteration >= leftTruncationPoint) {
                         double poissonWeight = uw.GetWeight(iteration);
                         this.ResultDistribution.Add(transientDistribution, poissonWeight);
                     }
