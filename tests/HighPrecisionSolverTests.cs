@@ -59,10 +59,11 @@ namespace WELSATRO.Analysis.Tests
         }
 
         [Theory]
-        [InlineData("Uniformization")]
-        [InlineData("AccumulatedUniformization")]
-        [InlineData("TrBdf2")]
-        public void TransientSolverFollowsTheClosedForm(string solver)
+        [InlineData("Uniformization", TransientSolverTests.Time)]
+        [InlineData("Uniformization", 15.0)]
+        [InlineData("AccumulatedUniformization", TransientSolverTests.Time)]
+        [InlineData("TrBdf2", TransientSolverTests.Time)]
+        public void TransientSolverFollowsTheClosedForm(string solver, double time)
         {
             using (IBufferProvider buffers = BufferProviderFactory.Make())
             {
@@ -77,14 +78,14 @@ namespace WELSATRO.Analysis.Tests
                     algorithm = new UniformizationOfHighPrecision { PrecisionContext = Context, Tolerance = 1e-10, IsAccumulated = solver == "AccumulatedUniformization", BufferProviderFactory = BufferProviderFactory };
                 }
                 algorithm.GeneratorMatrix = generator;
-                algorithm.Time = TransientSolverTests.Time;
+                algorithm.Time = time;
                 algorithm.ProgressReporter = new NullProgressReporter(solver);
                 algorithm.InitialDistribution = buffers.GetLeftCompatibleVector(generator);
                 algorithm.InitialDistribution[0] = EFloat.One;
 
                 algorithm.Execute();
 
-                double[] expected = solver == "AccumulatedUniformization" ? ThreeStateChain.Accumulated(TransientSolverTests.Time) : ThreeStateChain.Transient(TransientSolverTests.Time);
+                double[] expected = solver == "AccumulatedUniformization" ? ThreeStateChain.Accumulated(time) : ThreeStateChain.Transient(time);
                 Assert.Equal(expected, algorithm.ResultDistribution.Select(x => x.ToDouble()).ToArray(), new Close(1e-8));
             }
         }

@@ -26,10 +26,10 @@ namespace WELSATRO.Analysis.Tests
     {
         private readonly string folder = Directory.CreateTempSubdirectory("intervals").FullName;
         private readonly IProgressReporter reporter = new NullProgressReporter("Analysis");
-        private readonly Dictionary<Interval, HashSet<string>> intervals = new Dictionary<Interval, HashSet<string>>
+        private static Dictionary<Interval, HashSet<string>> Intervals(int points)
         {
-            { new Interval("lambda", 0.1, 0.5, 5), new HashSet<string> { "lambda" } }
-        };
+            return new Dictionary<Interval, HashSet<string>> { { new Interval("lambda", 0.1, 0.5, points), new HashSet<string> { "lambda" } } };
+        }
 
         public void Dispose()
         {
@@ -45,31 +45,33 @@ namespace WELSATRO.Analysis.Tests
             return net;
         }
 
-        private static void AssertRows(string file, string header)
+        private static void AssertRows(string file, string header, int points = 5)
         {
             string[] lines = File.ReadAllLines(file);
             double[][] rows = lines.Skip(1).Select(l => l.Split(';').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
 
             Assert.Equal(header, lines[0]);
-            Assert.Equal(new[] { 0.1, 0.2, 0.3, 0.4, 0.5 }, rows.Select(r => r[0]), new Close(1e-12));
+            Assert.Equal(new[] { 0.1, 0.2, 0.3, 0.4, 0.5 }.Take(points), rows.Select(r => r[0]), new Close(1e-12));
             Assert.Equal(rows.Select(r => 2 / (r[0] + 2)), rows.Select(r => r[1]), new Close(1e-9));
         }
 
-        /// <summary>J11 around the explicit steady-state analysis; afterwards the net has its own set back, unchanged.</summary>
-        [Fact]
-        public void IntervalSweepWritesOneRowPerGridPointAndRestoresTheNet()
+        /// <summary>J11 around the explicit steady-state analysis; afterwards the net has its own set back, unchanged. One point is From.</summary>
+        [Theory]
+        [InlineData(5)]
+        [InlineData(1)]
+        public void IntervalSweepWritesOneRowPerGridPointAndRestoresTheNet(int points)
         {
             var net = RepairableUnit(out SensitivityConfiguration current);
             var rewards = net.StateRewardConfigurationCollection.Select(r => r.Map()).ToList();
             var analysis = new AnalysisWorkflowFactory(net, WorkflowUtils.LoadConfigurationFromCSV("models/explicit-steady.csv"), rewards,
                 new List<StateBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(),
                 new List<RewardBasedRewardConfiguration>(), new Dictionary<string, HashSet<string>>());
-            var sweep = new IntervalAnalysisWorkflowFactory(net, intervals, analysis, false, folder).MakeWorkflow(reporter);
+            var sweep = new IntervalAnalysisWorkflowFactory(net, Intervals(points), analysis, false, folder).MakeWorkflow(reporter);
 
             sweep.Run(CancellationToken.None);
 
             Assert.True(sweep.IsSuccessful, sweep.ErrorMessage);
-            AssertRows(Directory.GetFiles(folder, "results_*.csv").Single(), "lambda;Availability_inst");
+            AssertRows(Directory.GetFiles(folder, "results_*.csv").Single(), "lambda;Availability_inst", points);
             Assert.Same(current, net.CurrentSensitivityConfiguration);
             Assert.Equal(new[] { current }, net.SensitivityConfigurationCollection);
             Assert.Equal(0.1, current["lambda"]);
@@ -83,7 +85,7 @@ namespace WELSATRO.Analysis.Tests
             string file = Path.Combine(folder, "symbolic.csv");
             var symbolic = new SymbolicSteadyStateWorkflow(net, StateSpaceType.Symbolic, new[] { "Availability" }, reporter,
                 SymbolicEvaluationPolicy.Minimal, new[] { "lambda" });
-            var sweep = new SymbolicIntervalSteadyStateAnalysisWorkflow(net, intervals, symbolic, reporter, file);
+            var sweep = new SymbolicIntervalSteadyStateAnalysisWorkflow(net, Intervals(5), symbolic, reporter, file);
 
             sweep.Run(CancellationToken.None);
 
@@ -99,7 +101,7 @@ namespace WELSATRO.Analysis.Tests
             string file = Path.Combine(folder, "symbolic.csv");
             var symbolic = new SymbolicSteadyStateWorkflow(net, StateSpaceType.Explicit, new[] { "BothFailed" }, reporter,
                 SymbolicEvaluationPolicy.Minimal, new[] { "lambda" });
-            var sweep = new SymbolicIntervalSteadyStateAnalysisWorkflow(net, intervals, symbolic, reporter, file);
+            var sweep = new SymbolicIntervalSteadyStateAnalysisWorkflow(net, Intervals(5), symbolic, reporter, file);
 
             sweep.Run(CancellationToken.None);
 

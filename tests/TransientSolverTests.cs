@@ -13,17 +13,19 @@ namespace WELSATRO.Analysis.Tests
     /// Each transient solver of 004, set up as AnalysisWorkflow.InitializeUniformization and
     /// InitializeTrbdf2 do, starting in state 0, against the closed form of the hand-worked chain.
     /// At t = 1: pi(1) = (0.3188981172..., 0.1110973989..., 0.5700044839...) and the integral over
-    /// [0, 1] = (0.5380848527..., 0.0987669557..., 0.3631481916...).
+    /// [0, 1] = (0.5380848527..., 0.0987669557..., 0.3631481916...). At t = 15 uniformization
+    /// truncates on the left and stops early, below the Poisson mean, with the right tail weight.
     /// </summary>
     public class TransientSolverTests
     {
         internal const double Time = 1.0;
 
         [Theory]
-        [InlineData("Uniformization")]
-        [InlineData("AccumulatedUniformization")]
-        [InlineData("TrBdf2")]
-        public void SolverFollowsTheClosedForm(string solver)
+        [InlineData("Uniformization", Time)]
+        [InlineData("Uniformization", 15.0)]
+        [InlineData("AccumulatedUniformization", Time)]
+        [InlineData("TrBdf2", Time)]
+        public void SolverFollowsTheClosedForm(string solver, double time)
         {
             OperationContext.Default.Configure(OperationConfigurations.Sequential());
             var factory = new DisposingBufferProviderFactory();
@@ -41,14 +43,14 @@ namespace WELSATRO.Analysis.Tests
                     algorithm = new Uniformization { Tolerance = 1e-10, IsAccumulated = solver == "AccumulatedUniformization", BufferProviderFactory = factory };
                 }
                 algorithm.GeneratorMatrix = generator;
-                algorithm.Time = Time;
+                algorithm.Time = time;
                 algorithm.ProgressReporter = new NullProgressReporter(solver);
                 algorithm.InitialDistribution = buffers.GetLeftCompatibleVector(generator);
                 algorithm.InitialDistribution[0] = 1.0;
 
                 algorithm.Execute();
 
-                double[] expected = solver == "AccumulatedUniformization" ? ThreeStateChain.Accumulated(Time) : ThreeStateChain.Transient(Time);
+                double[] expected = solver == "AccumulatedUniformization" ? ThreeStateChain.Accumulated(time) : ThreeStateChain.Transient(time);
                 Assert.Equal(expected, algorithm.ResultDistribution.ToArray(), new Close(1e-8));
             }
         }
