@@ -8,7 +8,7 @@ using Xunit;
 namespace WELSATRO.Analysis.Tests
 {
     /// <summary>
-    /// Issue 8: the consistency rules of WorkflowUtils.Check and the one-line CSV format of
+    /// The consistency rules of WorkflowUtils.Check and the one-line CSV format of
     /// LoadConfigurationFromCSV.
     /// </summary>
     public class ConfigurationTests : IDisposable

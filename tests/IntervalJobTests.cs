@@ -17,7 +17,7 @@ using Xunit;
 namespace WELSATRO.Analysis.Tests
 {
     /// <summary>
-    /// Issue 9: the interval sweeps (J11, J12), joined as the example's interval and symbolic-interval
+    /// The interval sweeps, joined as the example's interval and symbolic-interval
     /// commands join them. RepairableUnit's availability is mu/(lambda+mu); the net is given a current
     /// parameter set with mu = 2 (not the default 1), so the sweep over lambda = 0.1, 0.2, …, 0.5 must
     /// write 2/(lambda+2) = 0.95238…, 0.90909…, 0.86956…, 0.83333…, 0.8 if it starts from that set.
@@ -55,7 +55,7 @@ namespace WELSATRO.Analysis.Tests
             Assert.Equal(rows.Select(r => 2 / (r[0] + 2)), rows.Select(r => r[1]), new Close(1e-9));
         }
 
-        /// <summary>J11 around the explicit steady-state analysis; afterwards the net has its own set back, unchanged. One point is From.</summary>
+        /// <summary>The interval sweep around the explicit steady-state analysis; afterwards the net has its own set back, unchanged. One point is From.</summary>
         [Theory]
         [InlineData(5)]
         [InlineData(1)]
@@ -77,7 +77,7 @@ namespace WELSATRO.Analysis.Tests
             Assert.Equal(0.1, current["lambda"]);
         }
 
-        /// <summary>J12: the symbolic run once, then its expression evaluated at every grid point.</summary>
+        /// <summary>The symbolic interval sweep: the symbolic run once, then its expression evaluated at every grid point.</summary>
         [Fact]
         public void SymbolicSweepWritesTheSameRows()
         {
@@ -93,7 +93,7 @@ namespace WELSATRO.Analysis.Tests
             AssertRows(file, "lambda;Availability");
         }
 
-        /// <summary>J12, a mistake: SpareUnit's CTL-based BothFailed on the explicit state space, which refuses CTL.</summary>
+        /// <summary>The symbolic interval sweep, a mistake: SpareUnit's CTL-based BothFailed on the explicit state space, which refuses CTL.</summary>
         [Fact]
         public void SymbolicSweepFailsWithTheInnerMessageAndWritesNoFile()
         {

@@ -14,7 +14,7 @@ using Xunit;
 namespace WELSATRO.Analysis.Tests
 {
     /// <summary>
-    /// Issue 9: the reward jobs through RewardWorkflow, joined as example/Program.cs joins them.
+    /// The reward jobs through RewardWorkflow, joined as example/Program.cs joins them.
     ///
     /// RepairableUnit (Up -lambda-> Down -mu-> Up, lambda = 0.1, mu = 1, Availability = P(Up)):
     ///     steady state     mu/(lambda+mu)                                          = 0.90909090909…

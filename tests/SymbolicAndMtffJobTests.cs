@@ -17,7 +17,7 @@ using ZetaModelChecker.TemporalLogics.Common.ExpressionTree;
 namespace WELSATRO.Analysis.Tests
 {
     /// <summary>
-    /// Issue 9: the high-precision, symbolic and MTFF jobs (J7-J10) through their factories, joined as
+    /// The high-precision, symbolic and MTFF jobs through their factories, joined as
     /// example/Program.cs joins them: MakeWorkflow(reporter), Run, then AnalysisResults.
     ///
     /// RepairableUnit (Up -lambda-> Down -mu-> Up, lambda = 0.1, mu = 1):
@@ -127,9 +127,10 @@ namespace WELSATRO.Analysis.Tests
         }
 
         /// <summary>
-        /// J7 on the explicit and on the symbolic (block Kronecker) path, with LU. The workflow
-        /// normalises the LU result and the sensitivity vector with double factors, so the values
-        /// hold to double accuracy (the MTFF test below checks 60 digits).
+        /// The high-precision steady state on the explicit and on the symbolic (block Kronecker)
+        /// path, with LU. The workflow normalises the LU result and the sensitivity vector with
+        /// double factors, so the values hold to double accuracy (the MTFF test below checks 60
+        /// digits).
         /// </summary>
         [Theory]
         [InlineData("models/explicit-steady.csv")]
@@ -143,7 +144,7 @@ namespace WELSATRO.Analysis.Tests
             AssertClose(-availability * availability, Result<EFloat>(workflow, "Availability_sens_lambda").ToDouble());
         }
 
-        /// <summary>J7, a mistake: a CTL reward (SpareUnit's BothFailed) on the explicit state space is refused alone, as NA.</summary>
+        /// <summary>High precision, a mistake: a CTL reward (SpareUnit's BothFailed) on the explicit state space is refused alone, as NA.</summary>
         [Fact]
         public void HighPrecisionCtlRewardOnTheExplicitStateSpaceIsNotAvailable()
         {
@@ -152,7 +153,7 @@ namespace WELSATRO.Analysis.Tests
             Assert.Equal("NA", Result(workflow, "BothFailed_inst").ValueString);
         }
 
-        /// <summary>J8: the double and the high-precision factory, each on both state spaces.</summary>
+        /// <summary>Symbolic steady state: the double and the high-precision factory, each on both state spaces.</summary>
         [Theory]
         [InlineData(false, StateSpaceType.Explicit)]
         [InlineData(false, StateSpaceType.Symbolic)]
@@ -172,7 +173,7 @@ namespace WELSATRO.Analysis.Tests
             }
         }
 
-        /// <summary>J9 in double and in high precision, one failure mode and two.</summary>
+        /// <summary>MTFF in double and in high precision, one failure mode and two.</summary>
         [Theory]
         [InlineData("mtff")]
         [InlineData("mtff-hp")]
@@ -198,7 +199,7 @@ namespace WELSATRO.Analysis.Tests
             AssertClose(-SpareBothFailedSensitivity(lambda), Number(spare, "Spare>1_sens_lambda"));
         }
 
-        /// <summary>J10 in double and in high precision, one failure mode and two.</summary>
+        /// <summary>Symbolic MTFF in double and in high precision, one failure mode and two.</summary>
         [Theory]
         [InlineData("symbolic-mtff")]
         [InlineData("symbolic-mtff-hp")]
@@ -217,7 +218,7 @@ namespace WELSATRO.Analysis.Tests
             }
         }
 
-        /// <summary>J9/J10, a mistake: a failure mode naming no place fails the run with the CTL checker's message.</summary>
+        /// <summary>MTFF and symbolic MTFF, a mistake: a failure mode naming no place fails the run with the CTL checker's message.</summary>
         [Theory]
         [InlineData("mtff")]
         [InlineData("mtff-hp")]
