@@ -81,7 +81,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                                 // x, so the contribution is taken from the transposed block
                                 // position.
                                 IMatrix<EFloat> matrixBlock = matrix.GetBlock(blockColumn, blockRow);
-                                matrixBlock.AccumulateMultiplyFromLeft(coefficients, rhBlock, EFloat.FromDouble(-1.0).ToDouble());
+                                matrixBlock.AccumulateMultiplyFromLeft(coefficients, rhBlock, -1.0);
                             }
                         }
                         InnerLinearEquationSolver.Matrix = matrix.GetBlock(blockRow, blockRow);

@@ -78,7 +78,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 
                     // rhs = b - offdiag * x_old is computed completely before the parallel solves
                     // begin, which is what makes this a Jacobi step.
-                    offDiagonals.AccumulateMultiplyFromLeft(result, rhsTemp, EFloat.FromDouble(-1.0).ToDouble());
+                    offDiagonals.AccumulateMultiplyFromLeft(result, rhsTemp, -1.0);
 
                     // Blocks run concurrently; each solver writes only to its own result block.
                     ParallelUtil.For(0, blockCount, i => { innerSolvers[i].Execute(); });

@@ -200,7 +200,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 				Vectors.Set(residual[0], RightVector);
 				// residual[0] = b - A x. The multiplier passes through a double here and in the
 				// other Add and Scale calls, so those coefficients carry only double precision.
-				Matrix.AccumulateMultiplyFromLeft(InitialGuess, residual[0], EFloat.FromDouble(-1).ToDouble());
+				Matrix.AccumulateMultiplyFromLeft(InitialGuess, residual[0], -1);
 				residualNorms.Add(Vectors.L2Norm(residual[0], PrecisionContext));
 				// Builds s orthonormal directions r[0][*] together with their images r[1][*] = A
 				// r[0][*]. u is kept so that A u = -r, and each orthogonalisation and scaling step
@@ -210,7 +210,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 					if (basisIt == 0)
 					{
 						// u[0] is set to -x, so A u[0] = r[0][0] - b.
-						ResultVector.Scale(EFloat.FromDouble(-1).ToDouble(), u[0]);
+						ResultVector.Scale(-1, u[0]);
 						Vectors.Set(r[0][0], residual[0]);
 					}
 					else
@@ -273,7 +273,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 							{
 								// For i == 0 the new direction starts from -x and the current
 								// residual levels, which mirrors how the initial basis was built.
-								ResultVector.Scale(EFloat.FromDouble(-1).ToDouble(),
+								ResultVector.Scale(-1,
 									t[0]);
 								for (int k = 0; k <= d; k++)
 								{

@@ -75,7 +75,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 				// The right-hand side is -(D p), where p is the steady-state vector and D the
 				// reward-derived matrix.
 				DerivedGeneratorMatrix.MultiplyFromLeft(StateProbabilityVector, rhs);
-				rhs.Scale(EFloat.FromDouble(-1).ToDouble());
+				rhs.Scale(-1);
 				CancellationToken.ThrowIfCancellationRequested();
 
 				ProgressReporter.ReportMessage(ReportMessageLevel.Info, "Calculating sensitivity vector...");

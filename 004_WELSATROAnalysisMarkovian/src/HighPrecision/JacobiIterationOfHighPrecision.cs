@@ -82,7 +82,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 					nondiagonal.MultiplyFromLeft(ResultVector, errBuffer);
 					// errBuffer = N x - b, so the new value is w (b - N x)_i / a_ii + (1 - w) x_i.
 					// A zero diagonal entry makes the division fail.
-					errBuffer.Add(RightVector, EFloat.FromDouble(-1).ToDouble());
+					errBuffer.Add(RightVector, -1);
 
 					EFloat errorAccumulator = EFloat.Zero;
 					for (long i = 0; i < ResultVector.Length; i++)

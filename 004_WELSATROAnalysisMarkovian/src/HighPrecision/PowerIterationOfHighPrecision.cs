@@ -54,7 +54,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                     {
                         // The coefficients pass through double, so precision beyond double is lost
                         // in this update step.
-                        tempVector.Add(RightVector, EFloat.FromDouble(-1).ToDouble());
+                        tempVector.Add(RightVector, -1);
                     }
 
                     EFloat tempVectorNorm = tempVector.L1Norm().Multiply(alpha, PrecisionContext);

@@ -110,11 +110,11 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                     {
                         // First stage (trapezoidal part): it solves for the solution at the
                         // intermediate point gamma·step and leaves the result in errors.
-                        result.Scale(EFloat.FromDouble(2).ToDouble(), intermediateVector);
+                        result.Scale(2, intermediateVector);
                         intermediateVector.Add(prevResult, gamma.Multiply(invAlpha, PrecisionContext).ToDouble());
                         Vectors.Set(errors, result);
                         InnerLinearEquationSolver.InitialGuess = errors;
-                        intermediateMatrix.Terms[0].Weight = EFloat.FromDouble(2).ToDouble();
+                        intermediateMatrix.Terms[0].Weight = 2;
                         intermediateMatrix.Terms[1].Weight = gamma.Negate(PrecisionContext)
 							.Multiply(invAlpha, PrecisionContext)
 							.ToDouble();
