@@ -2,30 +2,37 @@ using System.Collections.Generic;
 
 namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
 {
+    /// <summary>
+    /// Base for rate providers; subclasses must fill both lookup tables and NumberOfTransitions so
+    /// the string and index views agree.
+    /// </summary>
+    public abstract class BaseTransitionRateProvider : ITransitionRateProvider
+    {
+        protected double[] transitionRatesByIndex;
+        protected Dictionary<string, double> transitionRatesById;
 
-	/// <summary>
-	/// Holds each rate twice, by transition id and by index; subclasses must fill both
-	/// consistently.
-	/// </summary>
-	public abstract class BaseTransitionRateProvider<T> : ITransitionRateProvider<T>
-	{
-		
-		protected T[] transitionRatesByIndex;
-		protected Dictionary<string, T> transitionRatesById;
-		public int NumberOfTransitions { get; protected set; }
+        public int NumberOfTransitions { get; protected set; }
 
-		public T this[string transitionId]
-		{
-			get { return transitionRatesById[transitionId]; }
-		}
+        public double this[string transitionId]
+        {
+            get { return transitionRatesById[transitionId]; }
+        }
 
-		public T this[int transitionIndex]
-		{
-			get { return transitionRatesByIndex[transitionIndex]; }
-		}
+        public double this[int transitionIndex]
+        {
+            get { return transitionRatesByIndex[transitionIndex]; }
+        }
 
-		public abstract bool IsTransitionRelevant(string transitionId);
+        public bool IsTransitionRelevant(string transitionId)
+        {
+            // A rate counts as relevant only if its magnitude exceeds double.Epsilon, so zero and
+            // negative zero are both irrelevant. An unknown id throws KeyNotFoundException.
+            return System.Math.Abs(transitionRatesById[transitionId]) > double.Epsilon;
+        }
 
-		public abstract bool IsTransitionRelevant(int transitionIndex);
-	}
+        public bool IsTransitionRelevant(int transitionIndex)
+        {
+            return System.Math.Abs(transitionRatesByIndex[transitionIndex]) > double.Epsilon;
+        }
+    }
 }

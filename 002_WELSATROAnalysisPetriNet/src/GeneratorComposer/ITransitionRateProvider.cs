@@ -1,13 +1,18 @@
 namespace WELSATRO.Analysis.PetriNet.GeneratorComposer
 {
-    public interface ITransitionRateProvider<T>
+    /// <summary>
+    /// Gives transition rates by ID or by index; both views must refer to the same transitions.
+    /// </summary>
+    public interface ITransitionRateProvider
     {
         int NumberOfTransitions { get; }
+
+        double this[string transitionId] { get; }
+        double this[int transitionIndex] { get; }
+
         /// <summary>
-        /// Rates can be looked up either by transition id or by index.
+        /// Relevant means the rate is not effectively zero.
         /// </summary>
-        T this[string transitionId] { get; }
-        T this[int transitionIndex] { get; }
         bool IsTransitionRelevant(string transitionId);
         bool IsTransitionRelevant(int transitionIndex);
     }

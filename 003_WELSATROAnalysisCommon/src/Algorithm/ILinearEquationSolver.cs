@@ -2,35 +2,43 @@ using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
 
-namespace WELSATRO.Analysis.Common.Algorithm {
-    
-    /// <summary>
-    /// Solves a linear system with the given matrix. The right-hand side must fit the matrix as a
-    /// right operand, and the initial guess must fit it as a left operand.
-    /// </summary>
-    public interface ILinearEquationSolver<T> : IAlgorithm {
 
+namespace WELSATRO.Analysis.Common.Algorithm
+{
+    public interface ILinearEquationSolver : IAlgorithm
+    {
         [Input]
-        IMatrix<T> Matrix { get; set; }
-
+        IMatrix<double> Matrix
+        {
+            get;
+            set;
+        }
         [Input]
         [CompatibleWith("Matrix", CompatibilityType.Right, CompatibilityLevel.Operand)]
-        IVector<T> RightVector { get; set; }
-
+        IVector<double> RightVector
+        {
+            get;
+            set;
+        }
         /// <summary>
-        /// The solver overwrites the initial guess in place, which is why it asks for mutable data.
+        /// The solver overwrites this vector with the solution, so the caller must pass data it may
+        /// lose; it must fit as the left operand of Matrix.
         /// </summary>
         [Input(MutableDataRequested = true)]
         [CompatibleWith("Matrix", CompatibilityType.Left, CompatibilityLevel.Operand)]
-        IVector<T> InitialGuess { get; set; }
-
+        IVector<double> InitialGuess
+        {
+            get;
+            set;
+        }
         /// <summary>
-        /// The result is the same object as InitialGuess, so the caller's guess vector is changed.
+        /// This returns the same storage as InitialGuess, not a separate copy.
         /// </summary>
         [Output]
         [InPlace("InitialGuess")]
-        IVector<T> ResultVector { get; }
-
+        IVector<double> ResultVector
+        {
+            get;
+        }
     }
-
 }

@@ -1,41 +1,39 @@
 using WELSATRO.Analysis.Common.Algorithm;
 using WELSATRO.Analysis.Common.Algorithm.Metadata;
 using WELSATRO.Analysis.Common.Math.Matrix;
-using WELSATRO.Analysis.Common.Math.Vector;
 
 namespace WELSATRO.Analysis.Markovian.Decomposition
 {
-    public interface ILuDecompositionAlgorithm<T> : IAlgorithm
+    /// <summary>
+    /// Interface for algorithms that provide a LU decomposition of a matrix.
+    /// </summary>
+    public interface ILuDecompositionAlgorithm : IAlgorithm
     {
-        [Input]
-        DecompositionMethod DecompositionMethod
-        {
-            get;
-            set;
-        }
-
         /// <summary>
-        /// The implementation overwrites this matrix while it computes the factors.
+        /// Gets or sets the matrix that shall be decomposed.
         /// </summary>
         [Input(MutableDataRequested = true)]
-        IMatrix<T> Matrix
-        {
-            get;
-            set;
-        }
+        IMatrix<double> Matrix { get; set; }
 
-        [Output]
-        [CompatibleWith("Matrix", CompatibilityType.Matching, CompatibilityLevel.Strict)]
-        IMatrix<T> LMatrix
-        {
-            get;
-        }
+        /// <summary>
+        /// Gets or sets the method used for the decomposition.
+        /// </summary>
+        [Input]
+        DecompositionMethod DecompositionMethod { get; set; }
 
+
+        /// <summary>
+        /// Gets the lower triangular matrix of the decomposition (if available).
+        /// </summary>
+        [CompatibleWith("Matrix")]
         [Output]
-        [CompatibleWith("Matrix", CompatibilityType.Matching, CompatibilityLevel.Strict)]
-        IMatrix<T> UMatrix
-        {
-            get;
-        }
+        IMatrix<double> LMatrix { get; }
+
+        /// <summary>
+        /// Gets the upper triangular matrix of the decomposition (if available).
+        /// </summary>
+        [CompatibleWith("Matrix")]
+        [Output]
+        IMatrix<double> UMatrix { get; }
     }
 }

@@ -1,17 +1,24 @@
 using WELSATRO.Analysis.Common.Algorithm;
-using WELSATRO.Analysis.Common.Algorithm.Metadata;
-using WELSATRO.Analysis.Common.Math;
-using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
+using WELSATRO.Analysis.Common.Algorithm.Metadata;
 
 namespace WELSATRO.Analysis.Markovian.Steadystate
 {
-    public interface IRelaxedLinearEquationSolver<T> : ILinearEquationSolver<T>
+    /// <summary>
+    /// Interface for relaxed linear equation solvers.
+    /// </summary>
+    public interface IRelaxedLinearEquationSolver : ILinearEquationSolver
     {
         /// <summary>
-        /// The relaxation weight applied by solvers that support over- or under-relaxation.
+        /// Gets or sets the relaxation parameter.
         /// </summary>
         [Input]
-        T Relaxation { get; set; }
+        double Relaxation
+        {
+            // Each new iterate mixes the previous value with the freshly computed one, weighted by
+            // this factor, so a value of 1 leaves the plain update unchanged.
+            get;
+            set;
+        }
     }
 }

@@ -1,39 +1,82 @@
 using WELSATRO.Analysis.Common.Algorithm;
-using WELSATRO.Analysis.Common.Algorithm.Metadata;
-using WELSATRO.Analysis.Common.Math;
 using WELSATRO.Analysis.Common.Math.Matrix;
 using WELSATRO.Analysis.Common.Math.Vector;
+using WELSATRO.Analysis.Common.Algorithm.Metadata;
 
 namespace WELSATRO.Analysis.Markovian.Transient
 {
-    public interface ITransientSolver<T> : IAlgorithm
+    /// <summary>
+    /// Interface for transient solvers.
+    /// </summary>
+    public interface ITransientSolver : IAlgorithm
     {
+        /// <summary>
+        /// Gets or sets the generator matrix of the system.
+        /// </summary>
         [Input]
-        IMatrix<T> GeneratorMatrix { get; set; }
+        IMatrix<double> GeneratorMatrix
+        {
+            get;
+            set;
+        }
 
         /// <summary>
-        /// The vector is overwritten with the result, as declared by the InPlace attribute on
-        /// ResultDistribution.
+        /// Gets or sets the initial distribution.
         /// </summary>
         [Input(MutableDataRequested = true)]
-        [CompatibleWith("GeneratorMatrix", CompatibilityType.Vector | CompatibilityType.Matching,
-            CompatibilityLevel.Strict)]
-        IVector<T> InitialDistribution { get; set; }
-
-        [Input]
-        double Time { get; set; }
-
-        [Input]
-        bool IsAccumulated { get; set; }
+        [CompatibleWith("GeneratorMatrix", CompatibilityType.RowsEqual)]
+        IVector<double> InitialDistribution
+        {
+            // Marked as requesting mutable data because the result is produced in place in this
+            // vector, so the caller's initial distribution is overwritten.
+            get;
+            set;
+        }
 
         /// <summary>
-        /// The total error allowed by the truncation and by early termination.
+        /// Gets the resulting distribution.
+        /// </summary>
+        [InPlace("InitialDistribution")]
+        [Output]
+        IVector<double> ResultDistribution
+        {
+            // Shares storage with InitialDistribution, so reading it after solving gives the same
+            // vector object rather than a separate copy.
+            get;
+        }
+
+        /// <summary>
+        /// Gets or sets the time.
         /// </summary>
         [Input]
-        double Tolerance { get; set; }
+        double Time
+        {
+            get;
+            set;
+        }
 
-        [Output]
-        [InPlace("InitialDistribution")]
-        IVector<T> ResultDistribution { get; }
+        /// <summary>
+        /// Gets or sets a value indicating whether there is accumulation.
+        /// </summary>
+        [Input]
+        bool IsAccumulated
+        {
+            // When set, the result accumulates the distribution over the interval up to Time
+            // instead of giving it at the single point Time.
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Gets or sets the tolerance in the induced numerical error.
+        /// </summary>
+        [Input]
+        double Tolerance
+        {
+            // Bounds the probability mass dropped by truncation; a smaller value widens the range
+            // of terms that must be summed.
+            get;
+            set;
+        }
     }
 }
