@@ -64,26 +64,26 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
             base.DoExecute();
             using (var bufferProvider = BufferProviderFactory.Make())
             {
-                var rightSide = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
+                var r = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
                 var r0Star = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
                 var p0 = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
                 var vn = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
-                var xh0 = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
+                var s = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
                 var t0 = bufferProvider.GetCompatibleVector<EFloat>(InitialGuess);
 
                 if (RightVector != null)
                 {
-                    rightSide.Set(RightVector);
+                    r.Set(RightVector);
                 }
 
-                // rightSide becomes the starting residual b - x0 A.
-                Matrix.AccumulateMultiplyFromLeft(InitialGuess, rightSide, -1.0);
+                // r becomes the starting residual b - x0 A.
+                Matrix.AccumulateMultiplyFromLeft(InitialGuess, r, -1.0);
                 EFloat underflowLimit = EFloat.FromDouble(double.Epsilon);
                 // With no tolerance given, the smallest positive double is used, so convergence
                 // then effectively requires an exact hit.
                 EFloat tolerance = this.Tolerance != null ? EFloat.FromDouble(this.Tolerance.Value) : underflowLimit;
                 
-                EFloat startResidual = rightSide.L1Norm();
+                EFloat startResidual = r.L1Norm();
                 if (startResidual.CompareTo(tolerance) <= 0)
                 {
                     ProgressReporter.ReportMessage(ReportMessageLevel.Info, "skipping iteration with residual L1-norm={0:0.000E+00}", startResidual.ToString());
@@ -92,7 +92,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                     return;
                 }
 
-                r0Star.Set(rightSide);
+                r0Star.Set(r);
 
                 EFloat rho0 = EFloat.One;
                 EFloat alpha0 = EFloat.One;
@@ -100,7 +100,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 long iteration = 0;
                 for (; ; )
                 {
-                    EFloat rhoi = r0Star.ScalarProduct(rightSide);
+                    EFloat rhoi = r0Star.ScalarProduct(r);
 
                     // The check uses the previous rho; in the first pass it is 1 and cannot fail.
                     if (rho0.Abs(PrecisionContext).CompareTo(underflowLimit) < 0)
@@ -114,7 +114,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
 
                     // The step coefficients are reduced to double for these vector updates, so
                     // this precision is lost in p and s.
-                    rightSide.Add(p0, p0, beta.ToDouble());
+                    r.Add(p0, p0, beta.ToDouble());
 
                     p0.Add(vn, omega0.Negate(PrecisionContext)
                                         .Multiply(beta, PrecisionContext)
@@ -125,9 +125,9 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                     // A zero product r0*·v causes a division by zero here; no guard precedes it.
                     alpha0 = rhoi.Divide(r0Star.ScalarProduct(vn), PrecisionContext);
 
-                    rightSide.Add(vn, xh0, alpha0.Negate(PrecisionContext).ToDouble());
+                    r.Add(vn, s, alpha0.Negate(PrecisionContext).ToDouble());
 
-                    EFloat residual = xh0.L1Norm();
+                    EFloat residual = s.L1Norm();
 
                     // When s vanishes, the half step x + alpha p is already the solution.
                     if (residual.CompareTo(tolerance) <= 0)
@@ -138,7 +138,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                         return;
                     }
 
-                    Matrix.MultiplyFromLeft(xh0, t0);
+                    Matrix.MultiplyFromLeft(s, t0);
 
                     EFloat t0Norm = t0.ScalarProduct(t0);
                     if (t0Norm.Abs().CompareTo(underflowLimit) < 0)
@@ -146,7 +146,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                         throw new BreakdownException("t has vanished", iteration + 1);
                     }
 
-                    omega0 = t0.ScalarProduct(xh0).Divide(t0Norm, PrecisionContext);
+                    omega0 = t0.ScalarProduct(s).Divide(t0Norm, PrecisionContext);
 
                     if (omega0.Abs().CompareTo(underflowLimit) < 0)
                     {
@@ -159,7 +159,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                         // The update alpha p + omega s is applied in full precision. The sum of
                         // its absolute values is the measure of change passed to the convergence
                         // check.
-                        EFloat summand = alpha0.Multiply(p0[i], PrecisionContext).Add(omega0.Multiply(xh0[i], PrecisionContext), PrecisionContext);
+                        EFloat summand = alpha0.Multiply(p0[i], PrecisionContext).Add(omega0.Multiply(s[i], PrecisionContext), PrecisionContext);
                         absoluteResidualSum = absoluteResidualSum.Add(summand.Abs(), PrecisionContext);
                         ResultVector[i] = ResultVector[i].Add(summand, PrecisionContext);
                     }
@@ -170,7 +170,7 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                     }
 
                     // The new residual is r = s - omega t.
-                    xh0.Add(t0, rightSide, omega0.Negate(PrecisionContext).ToDouble());
+                    s.Add(t0, r, omega0.Negate(PrecisionContext).ToDouble());
 
                     // rho is carried over so the next beta can use the ratio of successive rho
                     // values.

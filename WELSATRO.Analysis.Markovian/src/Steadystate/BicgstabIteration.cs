@@ -31,36 +31,36 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
             base.DoExecute();
 
             using (var bufferProvider = this.BufferProviderFactory.Make()) {
-                var vector1 = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
-                var vector2 = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
-                var vector3 = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
-                var vector4 = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
-                var vector5 = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
-                var vector6 = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
+                var r = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
+                var rHat = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
+                var v = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
+                var p = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
+                var s = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
+                var t = bufferProvider.GetCompatibleVector<double>(this.InitialGuess);
 
                 if (this.RightVector != null) {
-                    Vectors.Set(vector1, this.RightVector);
+                    Vectors.Set(r, this.RightVector);
                 }
 
-                // Initial residual r = b - A x0 in vector1; vector2 keeps it as the fixed shadow
+                // Initial residual r = b - A x0; rHat keeps it as the fixed shadow
                 // residual.
-                this.Matrix.AccumulateMultiplyFromLeft(this.InitialGuess, vector1, -1.0);
+                this.Matrix.AccumulateMultiplyFromLeft(this.InitialGuess, r, -1.0);
 
                 double tolerance = this.Tolerance ?? Double.Epsilon;
-                double normR = vector1.L1Norm();
+                double normR = r.L1Norm();
                 if (normR <= tolerance) {
                     this.ProgressReporter.ReportMessage(ReportMessageLevel.Diagnostic, "skipping iteration with residual L1-norm={0:0.000E+00}", normR);
                     return;
                 }
 
-                Vectors.Set(vector2, vector1);
+                Vectors.Set(rHat, r);
                 var alpha = 1.0;
                 var omega = 1.0;
                 var rho2 = 1.0;
 
                 long iteration = 0;
                 while (true) {
-                    var rho1 = vector2.ScalarProduct(vector1);
+                    var rho1 = rHat.ScalarProduct(r);
                     // rho2 becomes the previous rho1, so a zero rho1 is only caught on the
                     // following pass.
                     if (Math.Abs(rho2) < double.Epsilon) {
@@ -68,29 +68,29 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                     }
 
                     var beta = (rho1 / rho2) * (alpha / omega);
-                    // Search direction p = r + beta (p - omega v), with vector3 holding v = A p.
-                    vector1.Add(vector4, vector4, beta);
-                    vector4.Add(vector3, -beta * omega);
-                    this.Matrix.MultiplyFromLeft(vector4, vector3);
-                    alpha = rho1 / vector2.ScalarProduct(vector3);
-                    vector1.Add(vector3, vector5, -alpha);
+                    // Search direction p = r + beta (p - omega v), with v = A p.
+                    r.Add(p, p, beta);
+                    p.Add(v, -beta * omega);
+                    this.Matrix.MultiplyFromLeft(p, v);
+                    alpha = rho1 / rHat.ScalarProduct(v);
+                    r.Add(v, s, -alpha);
 
                     // When s is already within tolerance the half step alone solves the system,
                     // and the stabilizing half is skipped.
-                    var normS = vector5.L1Norm();
+                    var normS = s.L1Norm();
                     if (normS <= tolerance) {
-                        this.ResultVector.Add(vector4, alpha);
+                        this.ResultVector.Add(p, alpha);
                         this.ProgressReporter.ReportMessage(ReportMessageLevel.Diagnostic, "iteration {0} early return with vanishing s (L1-norm={1:0.000E+00})", iteration + 1, normS);
                         return;
                     }
 
-                    this.Matrix.MultiplyFromLeft(vector5, vector6);
-                    var tt = vector6.ScalarProduct(vector6);
+                    this.Matrix.MultiplyFromLeft(s, t);
+                    var tt = t.ScalarProduct(t);
                     if (Math.Abs(tt) < double.Epsilon) {
                         throw new BreakdownException("t has vanished", iteration + 1);
                     }
 
-                    omega = vector6.ScalarProduct(vector5) / tt;
+                    omega = t.ScalarProduct(s) / tt;
                     if (Math.Abs(omega) < double.Epsilon) {
                         throw new BreakdownException("omega is zero", iteration + 1);
                     }
@@ -99,7 +99,7 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                     for (long i = 0; i < this.ResultVector.Length; i++) {
                         // The L1 norm of the update, not of the true residual, is what is passed
                         // to the completion check.
-                        var d = alpha * vector4[i] + omega * vector5[i];
+                        var d = alpha * p[i] + omega * s[i];
                         residual += Math.Abs(d);
                         this.ResultVector[i] += d;
                     }
@@ -109,7 +109,7 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                     }
 
                     // New residual r = s - omega t.
-                    vector5.Add(vector6, vector1, -omega);
+                    s.Add(t, r, -omega);
                     rho2 = rho1;
                 }
             }
