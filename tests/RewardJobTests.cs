@@ -36,6 +36,7 @@ namespace WELSATRO.Analysis.Tests
     public class RewardJobTests : IDisposable
     {
         private const string Model = "models/RepairableUnit.pnml";
+        private const string SharedStep = "SharedStep.pnml";
         private const double Availability = 1 / 1.1;
         private readonly string folder = Directory.CreateTempSubdirectory("rewards").FullName;
 
@@ -79,6 +80,24 @@ namespace WELSATRO.Analysis.Tests
         public void SteadyStateAvailability(string configuration)
         {
             Assert.Equal(Availability, Value(Rewards(Model, configuration, new[] { "Availability" }), "Availability_inst"), 1e-9);
+        }
+
+        /// <summary>
+        /// The block Kronecker generator of the explicit state space, with one place a part as the
+        /// example hands it in, where a shared step moves one part to another macro state and
+        /// another part inside its macro state (SharedStep.pnml works out the values).
+        /// </summary>
+        [Fact]
+        public void SteadyStateOfASharedStepWithABlockKroneckerGenerator()
+        {
+            var configuration = WorkflowUtils.LoadConfigurationFromCSV("models/explicit-kronecker-steady.csv");
+            configuration.Partitions = PetriNetHelper.LoadPetriNetFromFile(SharedStep).AssembleKPartition(1);
+            var options = Options(configuration, new[] { "ZMarked", "XMarked" });
+            configuration.Check(options);
+            var result = new RewardWorkflow().CalculateRewards(SharedStep, options, configuration, loggingMethod: LoggingMethod.None);
+
+            Assert.Equal(503.0 / 1179, Value(result, "ZMarked_inst"), 1e-9);
+            Assert.Equal(21.0 / 131, Value(result, "XMarked_inst"), 1e-9);
         }
 
         [Fact]

@@ -87,6 +87,10 @@ namespace WELSATRO.Analysis.Tests
             var net = PetriNetHelper.LoadPetriNetFromFile(model);
             var configuration = WorkflowUtils.LoadConfigurationFromCSV(configurationFile);
             configuration.AlgorithmType = AlgorithmType.Lu;
+            if (configuration.GeneratorType == GeneratorType.BlockKronecker)
+            {
+                configuration.Partitions = net.AssembleKPartition(1);
+            }
             var rewards = net.StateRewardConfigurationCollection.Where(r => r.ConfigurationName == reward).Select(r => r.Map()).ToList();
             return Run(new HighPrecisionAnalysisWorkflowFactory(net, configuration, rewards, new List<StateBasedRewardConfiguration>(),
                 new List<EventBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(), new List<RewardBasedRewardConfiguration>(),
@@ -142,6 +146,15 @@ namespace WELSATRO.Analysis.Tests
             double availability = 1 / (1 + Lambda.ToDouble());
             AssertClose(availability, Result<EFloat>(workflow, "Availability_inst").ToDouble());
             AssertClose(-availability * availability, Result<EFloat>(workflow, "Availability_sens_lambda").ToDouble());
+        }
+
+        /// <summary>High precision with the block Kronecker generator of the explicit state space (see SharedStep.pnml).</summary>
+        [Fact]
+        public void HighPrecisionSteadyStateOfASharedStepWithABlockKroneckerGenerator()
+        {
+            var workflow = HighPrecision("SharedStep.pnml", "models/explicit-kronecker-steady.csv", "ZMarked");
+
+            AssertClose(503.0 / 1179, Result<EFloat>(workflow, "ZMarked_inst").ToDouble());
         }
 
         /// <summary>High precision, a mistake: a CTL reward (SpareUnit's BothFailed) on the explicit state space is refused alone, as NA.</summary>
