@@ -101,10 +101,10 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                 IVector<EFloat>[] r = new IVector<EFloat>[l + 1];
                 IVector<EFloat>[] p;
                 Random randomGenerator;
-                IMatrix<EFloat> matrix1, matrix2;
-                IVector<EFloat> vector1, vector2;
-                IMatrix<EFloat> matrix3;
-                IVector<EFloat> vector3, vector4, vector5, vector6;
+                IMatrix<EFloat> alphaMatrix, saveMatrix;
+                IVector<EFloat> betaVector, gammaVector;
+                IMatrix<EFloat> omegaMatrix;
+                IVector<EFloat> cVector, tauVector, thetaVector, omegaVector;
                 EFloat omega;
                 long iterationCount;
                 for (int i = 0; i <= l; i++)
@@ -169,155 +169,155 @@ namespace WELSATRO.Analysis.Markovian.HighPrecision
                         p[j].Add(p[i], p[j].ScalarProduct(p[i]).Negate(PrecisionContext).ToDouble());
                     }
                 }
-                // matrix1 and vector1 hold inner products with the shadow vectors p; matrix3 and
-                // vector3 to vector6 hold the l-dimensional minimizer data; vector6 has l - 1
-                // entries, so it is empty when l is 1.
-                matrix1 = Matrices.NewGeneralMatrix<EFloat>(s, s, EFloat.Zero); 
-                matrix2 = Matrices.NewGeneralMatrix<EFloat>(s, s, EFloat.Zero); 
-                vector1 = Vectors.NewArray<EFloat>(s, EFloat.Zero);
-                vector2 = Vectors.NewArray<EFloat>(s, EFloat.Zero);
-                matrix3 = Matrices.NewGeneralMatrix<EFloat>(l, l, EFloat.Zero);
-                vector3 = Vectors.NewArray<EFloat>(l, EFloat.Zero);
-                vector4 = Vectors.NewArray<EFloat>(l, EFloat.Zero);
-                vector5 = Vectors.NewArray<EFloat>(l, EFloat.Zero);
-                vector6 = Vectors.NewArray<EFloat>(l - 1, EFloat.Zero); 
+                // alphaMatrix and betaVector hold inner products with the shadow vectors p;
+                // omegaMatrix, cVector, tauVector, thetaVector and omegaVector hold the l-dimensional
+                // minimizer data; omegaVector has l - 1 entries, so it is empty when l is 1.
+                alphaMatrix = Matrices.NewGeneralMatrix<EFloat>(s, s, EFloat.Zero); 
+                saveMatrix = Matrices.NewGeneralMatrix<EFloat>(s, s, EFloat.Zero); 
+                betaVector = Vectors.NewArray<EFloat>(s, EFloat.Zero);
+                gammaVector = Vectors.NewArray<EFloat>(s, EFloat.Zero);
+                omegaMatrix = Matrices.NewGeneralMatrix<EFloat>(l, l, EFloat.Zero);
+                cVector = Vectors.NewArray<EFloat>(l, EFloat.Zero);
+                tauVector = Vectors.NewArray<EFloat>(l, EFloat.Zero);
+                thetaVector = Vectors.NewArray<EFloat>(l, EFloat.Zero);
+                omegaVector = Vectors.NewArray<EFloat>(l - 1, EFloat.Zero); 
                 // Initial projection step: solve (P^T A D) c = P^T r, then move x along D and r
                 // along A D by c.
-                ScalarProductMatrix(d[1], p, matrix1);
-                ScalarProductVector(r[0], p, vector1);
-                Solve(matrix1, vector1, vector2);
+                ScalarProductMatrix(d[1], p, alphaMatrix);
+                ScalarProductVector(r[0], p, betaVector);
+                Solve(alphaMatrix, betaVector, gammaVector);
                 for (int i = 0; i < s; i++)
                 {
-                    r[0].Add(d[1][i], vector2[i].Negate(PrecisionContext).ToDouble());
-                    ResultVector.Add(d[0][i], vector2[i].ToDouble());
+                    r[0].Add(d[1][i], gammaVector[i].Negate(PrecisionContext).ToDouble());
+                    ResultVector.Add(d[0][i], gammaVector[i].ToDouble());
                 }
                 Matrix.MultiplyFromLeft(r[0], r[1]);
                 // With omega = -1, the first Scale inside the loop multiplies by 1 and leaves
-                // matrix1 unchanged.
+                // alphaMatrix unchanged.
                 omega = EFloat.FromDouble(-1);
                 iterationCount = 0;
                 while (!CheckCompletionAndReport(r[0].L1Norm(), iterationCount))
                 {
                     // Rescales the previous projection matrix by -omega so it matches the
                     // directions updated at the end of the last sweep.
-                    matrix1.Scale(omega.Negate(PrecisionContext).ToDouble());
+                    alphaMatrix.Scale(omega.Negate(PrecisionContext).ToDouble());
                     for (int j = 0; j < l; j++)
                     {
                         // Skipped only for j = 0 on the first pass, because the initial projection
                         // already did that step.
                         if ((iterationCount != 0) || (j != 0))
                         {
-                            ScalarProductVector(r[j], p, vector1);
+                            ScalarProductVector(r[j], p, betaVector);
                             for (int i = 0; i < s; i++)
                             {
                                 if (i == 0)
                                 {
-                                    Solve(matrix1, vector1, vector2);
+                                    Solve(alphaMatrix, betaVector, gammaVector);
                                     for (int k = 0; k <= j; k++)
                                     {
-                                        d[k][0].Scale(vector2[0L].Negate(PrecisionContext).ToDouble());
+                                        d[k][0].Scale(gammaVector[0L].Negate(PrecisionContext).ToDouble());
                                         d[k][0].Add(r[k], 1);
                                         for (int m = 1; m < s; m++)
                                         {
-                                            d[k][0].Add(d[k][m], vector2[m].Negate(PrecisionContext).ToDouble());
+                                            d[k][0].Add(d[k][m], gammaVector[m].Negate(PrecisionContext).ToDouble());
                                         }
                                     }
                                 }
                                 else 
                                 {
                                     // Column i of the system is replaced by the current residual
-                                    // projections, written through row i - 1 of a copy of matrix1;
-                                    // matrix1 itself must stay intact for later i.
-                                    Matrices.Set(matrix2, matrix1);
-                                    Vectors.Set(matrix2.GetRow(i - 1), vector1);
-                                    Solve(matrix2, matrix1.GetRow(i - 1), vector2);
+                                    // projections, written through row i - 1 of a copy of alphaMatrix;
+                                    // alphaMatrix itself must stay intact for later i.
+                                    Matrices.Set(saveMatrix, alphaMatrix);
+                                    Vectors.Set(saveMatrix.GetRow(i - 1), betaVector);
+                                    Solve(saveMatrix, alphaMatrix.GetRow(i - 1), gammaVector);
                                     for (int k = 0; k <= j; k++)
                                     {
-                                        d[k][i].Scale(vector2[i].Negate(PrecisionContext).ToDouble());
+                                        d[k][i].Scale(gammaVector[i].Negate(PrecisionContext).ToDouble());
                                         d[k][i].Add(d[k + 1][i - 1], 1);
-                                        d[k][i].Add(r[k], vector2[i - 1].Negate(PrecisionContext).ToDouble());
+                                        d[k][i].Add(r[k], gammaVector[i - 1].Negate(PrecisionContext).ToDouble());
                                         for (int m = 0; m < i - 1; m++)
                                         {
-                                            d[k][i].Add(d[k + 1][m], vector2[m].Negate(PrecisionContext).ToDouble());
+                                            d[k][i].Add(d[k + 1][m], gammaVector[m].Negate(PrecisionContext).ToDouble());
                                         }
                                         for (int m = i + 1; m < s; m++)
                                         {
-                                            d[k][i].Add(d[k][m], vector2[m].Negate(PrecisionContext).ToDouble());
+                                            d[k][i].Add(d[k][m], gammaVector[m].Negate(PrecisionContext).ToDouble());
                                         }
                                     }
                                 }
-                                // Refreshes level j + 1 and row i of matrix1 from the new
+                                // Refreshes level j + 1 and row i of alphaMatrix from the new
                                 // direction, so later i and the final Solve see updated products.
                                 Matrix.MultiplyFromLeft(d[j][i], d[j + 1][i]);
-                                ScalarProductVector(d[j + 1][i], p, matrix1.GetRow(i));
+                                ScalarProductVector(d[j + 1][i], p, alphaMatrix.GetRow(i));
                             }
                             // Projects every residual level against the refreshed directions, then
                             // advances x with the level-0 directions.
-                            Solve(matrix1, vector1, vector2);
+                            Solve(alphaMatrix, betaVector, gammaVector);
                             for (int k = 0; k <= j; k++)
                             {
                                 for (int i = 0; i < s; i++)
                                 {
-                                    r[k].Add(d[k + 1][i], vector2[i].Negate(PrecisionContext).ToDouble());
+                                    r[k].Add(d[k + 1][i], gammaVector[i].Negate(PrecisionContext).ToDouble());
                                 }
                             }
                             for (int i = 0; i < s; i++)
                             {
-                                ResultVector.Add(d[0][i], vector2[i].ToDouble());
+                                ResultVector.Add(d[0][i], gammaVector[i].ToDouble());
                             }
                             Matrix.MultiplyFromLeft(r[j], r[j + 1]);
                         }
                     }
-                    // Modified Gram-Schmidt on r[1..l]; vector4 keeps the squared norms used as
+                    // Modified Gram-Schmidt on r[1..l]; tauVector keeps the squared norms used as
                     // divisors, so a zero residual level would divide by zero.
                     for (int j = 1; j <= l; j++)
                     {
                         for (int i = 1; i < j; i++)
                         {
-                            matrix3[i - 1, j - 1] = r[i].ScalarProduct(r[j]).Divide(vector4[i - 1], PrecisionContext);
-                            r[j].Add(r[i], matrix3[i - 1, j - 1].Negate(PrecisionContext).ToDouble());
+                            omegaMatrix[i - 1, j - 1] = r[i].ScalarProduct(r[j]).Divide(tauVector[i - 1], PrecisionContext);
+                            r[j].Add(r[i], omegaMatrix[i - 1, j - 1].Negate(PrecisionContext).ToDouble());
                         }
-                        vector4[j - 1] = r[j].ScalarProduct(r[j]);
-                        vector5[j - 1] = r[j].ScalarProduct(r[0]).Divide(vector4[j - 1], PrecisionContext);
+                        tauVector[j - 1] = r[j].ScalarProduct(r[j]);
+                        thetaVector[j - 1] = r[j].ScalarProduct(r[0]).Divide(tauVector[j - 1], PrecisionContext);
                     }
-                    // Back-substitution through the upper-triangular matrix3 gives the minimizer
-                    // coefficients vector3, starting from the last one; omega is taken from the
+                    // Back-substitution through the upper-triangular omegaMatrix gives the minimizer
+                    // coefficients cVector, starting from the last one; omega is taken from the
                     // last coefficient.
-                    vector3[l - 1] = vector5[l - 1];
-                    omega = vector3[l - 1];
+                    cVector[l - 1] = thetaVector[l - 1];
+                    omega = cVector[l - 1];
                     for (int j = l - 2; j >= 0; j--)
                     {
-                        vector3[j] = vector5[j];
+                        cVector[j] = thetaVector[j];
                         for (int i = j + 1; i < l; i++)
                         {
-                            vector3[j] = vector3[j].Subtract(matrix3[j, i].Multiply(vector3[i], PrecisionContext), PrecisionContext);
+                            cVector[j] = cVector[j].Subtract(omegaMatrix[j, i].Multiply(cVector[i], PrecisionContext), PrecisionContext);
                         }
                     }
-                    // vector6 converts the coefficients back to the orthogonalized basis, which is
+                    // omegaVector converts the coefficients back to the orthogonalized basis, which is
                     // needed for the x update.
                     for (int j = 0; j < l - 1; j++)
                     {
-                        vector6[j] = vector3[j + 1];
+                        omegaVector[j] = cVector[j + 1];
                         for (int i = j + 1; i < l - 1; i++)
                         {
-                            vector6[j] = vector6[j].Add(matrix3[j, i].Multiply(vector3[i + 1], PrecisionContext), PrecisionContext);
+                            omegaVector[j] = omegaVector[j].Add(omegaMatrix[j, i].Multiply(cVector[i + 1], PrecisionContext), PrecisionContext);
                         }
                     }
                     // Polynomial update of x, r and the directions using the coefficients from the
                     // minimizer.
-                    ResultVector.Add(r[0], vector3[0L].ToDouble());
-                    r[0].Add(r[l], vector5[l - 1].Negate(PrecisionContext).ToDouble());
+                    ResultVector.Add(r[0], cVector[0L].ToDouble());
+                    r[0].Add(r[l], thetaVector[l - 1].Negate(PrecisionContext).ToDouble());
                     for (int j = 0; j < s; j++)
                     {
-                        d[0][j].Add(d[l][j], vector3[l - 1].Negate(PrecisionContext).ToDouble());
+                        d[0][j].Add(d[l][j], cVector[l - 1].Negate(PrecisionContext).ToDouble());
                     }
                     for (int j = 1; j < l; j++)
                     {
-                        ResultVector.Add(r[j], vector6[j - 1].ToDouble());
-                        r[0].Add(r[j], vector5[j - 1].Negate(PrecisionContext).ToDouble());
+                        ResultVector.Add(r[j], omegaVector[j - 1].ToDouble());
+                        r[0].Add(r[j], thetaVector[j - 1].Negate(PrecisionContext).ToDouble());
                         for (int i = 0; i < s; i++)
                         {
-                            d[0][i].Add(d[j][i], vector3[j - 1].Negate(PrecisionContext).ToDouble());
+                            d[0][i].Add(d[j][i], cVector[j - 1].Negate(PrecisionContext).ToDouble());
                         }
                     }
                     // Counts roughly one matrix product per inner step, (s + 1) * l per outer
