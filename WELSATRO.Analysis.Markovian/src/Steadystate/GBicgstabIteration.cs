@@ -80,46 +80,46 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
             using(IBufferProvider bufferProvider = BufferProviderFactory.Make()) {
                 // the vectors r_0, A*r_0, A^2*r_0, ..., A^(l-1)*r_0
                 // IVector[l][0], IVector[l-1][1], ..., IVector[l-n][n]
-                IVector<double>[][] someVectors = new IVector<double>[l + 1][];
+                IVector<double>[][] u_vectors = new IVector<double>[l + 1][];
                 // the vectors r^~_0, r^~_1, ..., r^~_(l-1)
-                IVector<double>[] s_vectors = new IVector<double>[l + 1];
+                IVector<double>[] r_vectors = new IVector<double>[l + 1];
 
-                // Allocates l + 1 rows because the loops below index someVectors[n + 1] and
-                // s_vectors[n + 1] with n up to l - 1.
+                // Allocates l + 1 rows because the loops below index u_vectors[n + 1] and
+                // r_vectors[n + 1] with n up to l - 1.
                 for(int n = 0; n <= l; n++) {
-                    someVectors[n] = new IVector<double>[s];
+                    u_vectors[n] = new IVector<double>[s];
                     for(int m = 0; m < s; m++) {
-                        someVectors[n][m] = bufferProvider.GetCompatibleVector<double>(InitialGuess);
+                        u_vectors[n][m] = bufferProvider.GetCompatibleVector<double>(InitialGuess);
                     }
 
-                    s_vectors[n] = bufferProvider.GetCompatibleVector<double>(InitialGuess);
+                    r_vectors[n] = bufferProvider.GetCompatibleVector<double>(InitialGuess);
                 }
 
                 // Initial residual r0 = b - A*x0, computed as a copy of b followed by accumulating
                 // -A*x0.
-                Vectors.Set(s_vectors[0], RightVector ?? Vectors.Constant(InitialGuess.Length, 0.0));
-                Matrix.AccumulateMultiplyFromLeft(InitialGuess, s_vectors[0], -1);
-                Vectors.Set(someVectors[0][0], s_vectors[0]);
+                Vectors.Set(r_vectors[0], RightVector ?? Vectors.Constant(InitialGuess.Length, 0.0));
+                Matrix.AccumulateMultiplyFromLeft(InitialGuess, r_vectors[0], -1);
+                Vectors.Set(u_vectors[0][0], r_vectors[0]);
                 // Fills the starting block with r0, A*r0, A^2*r0, ..., rescaling each power so
                 // that repeated products do not overflow or underflow.
                 for(int m = 1; m < s; m++) {
-                    Matrix.MultiplyFromLeft(someVectors[0][m - 1], someVectors[0][m]);
-                    someVectors[0][m].Scale(1 / Vectors.L2Norm(someVectors[0][m]));
+                    Matrix.MultiplyFromLeft(u_vectors[0][m - 1], u_vectors[0][m]);
+                    u_vectors[0][m].Scale(1 / Vectors.L2Norm(u_vectors[0][m]));
                 }
 
                 // Modified Gram-Schmidt: normalize column m, then remove its component from every
                 // later column; the order matters because later columns use the already normalized
                 // earlier ones.
                 for(int m = 0; m < s; m++) {
-                    someVectors[0][m].Scale(1 / Vectors.L2Norm(someVectors[0][m]));
+                    u_vectors[0][m].Scale(1 / Vectors.L2Norm(u_vectors[0][m]));
                     for(int n = m + 1; n < s; n++) {
-                        someVectors[0][n].Add(someVectors[0][m], -someVectors[0][n].ScalarProduct(someVectors[0][m]));
+                        u_vectors[0][n].Add(u_vectors[0][m], -u_vectors[0][n].ScalarProduct(u_vectors[0][m]));
                     }
                 }
                 // Row 1 holds A times each basis vector of row 0, which the alpha matrix is built
                 // from.
                 for(int n = 0; n < s; n++) {
-                    Matrix.MultiplyFromLeft(someVectors[0][n], someVectors[1][n]);
+                    Matrix.MultiplyFromLeft(u_vectors[0][n], u_vectors[1][n]);
                 }
 
                 IVector<double>[] p_vectors = new IVector<double>[s];
@@ -163,16 +163,16 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
 
                 // Initial projected step: solve (P^T A U) gamma = P^T r0, then subtract A U gamma
                 // from the residual and add U gamma to the result.
-                ScalarProductMatrix(someVectors[1], p_vectors, alpha_matrix);
-                ScalarProductVector(s_vectors[0], p_vectors, beta_vector);
+                ScalarProductMatrix(u_vectors[1], p_vectors, alpha_matrix);
+                ScalarProductVector(r_vectors[0], p_vectors, beta_vector);
                 Solve(alpha_matrix, beta_vector, gamma_vector);
 
                 for(int n = 0; n < s; n++) {
-                    s_vectors[0].Add(someVectors[1][n], -gamma_vector[n]);
-                    ResultVector.Add(someVectors[0][n], gamma_vector[n]);
+                    r_vectors[0].Add(u_vectors[1][n], -gamma_vector[n]);
+                    ResultVector.Add(u_vectors[0][n], gamma_vector[n]);
                 }
 
-                Matrix.MultiplyFromLeft(s_vectors[0], s_vectors[1]);
+                Matrix.MultiplyFromLeft(r_vectors[0], r_vectors[1]);
 
                 // omega tilde
                 double zeta_tilde = -1;
@@ -180,10 +180,10 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                 // Each outer cycle is counted as (s + 1) * l iterations, which is also the count
                 // passed to CheckCompletionAndReport. The loop stops on the L1 norm of the
                 // residual.
-                for(long iterations = 0; !CheckCompletionAndReport(s_vectors[0].L1Norm(), iterations); iterations += (s + 1) * l) {
+                for(long iterations = 0; !CheckCompletionAndReport(r_vectors[0].L1Norm(), iterations); iterations += (s + 1) * l) {
                     // zeta_tilde is -1 on the first pass, so the scale is by 1 then; later passes
                     // scale alpha by minus the last polynomial coefficient, matching the update of
-                    // someVectors at the end of the cycle.
+                    // u_vectors at the end of the cycle.
                     alpha_matrix.Scale(-zeta_tilde);
 
                     for(int n = 0; n < l; n++) {
@@ -191,15 +191,15 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                         // already done that projection.
                         if(iterations == 0 && n == 0) continue;
 
-                        ScalarProductVector(s_vectors[n], p_vectors, beta_vector);
+                        ScalarProductVector(r_vectors[n], p_vectors, beta_vector);
                         for(int m = 0; m < s; m++) {
                             if(m == 0) {
                                 Solve(alpha_matrix, beta_vector, gamma_vector);
                                 for(int k = 0; k <= n; k++) {
-                                    someVectors[k][0].Scale(-gamma_vector[0]);
-                                    someVectors[k][0].Add(s_vectors[k], 1);
+                                    u_vectors[k][0].Scale(-gamma_vector[0]);
+                                    u_vectors[k][0].Add(r_vectors[k], 1);
                                     for(int j = 1; j < s; j++) {
-                                        someVectors[k][0].Add(someVectors[k][j], -gamma_vector[j]);
+                                        u_vectors[k][0].Add(u_vectors[k][j], -gamma_vector[j]);
                                     }
                                 }
                             } else {
@@ -210,33 +210,33 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                                 Solve(save_matrix, alpha_matrix.GetRow(m - 1), gamma_vector);
 
                                 for(int k = 0; k <= n; k++) {
-                                    someVectors[k][m].Scale(-gamma_vector[m]);
-                                    someVectors[k][m].Add(someVectors[k + 1][m - 1], 1);
-                                    someVectors[k][m].Add(s_vectors[k], -gamma_vector[m - 1]);
+                                    u_vectors[k][m].Scale(-gamma_vector[m]);
+                                    u_vectors[k][m].Add(u_vectors[k + 1][m - 1], 1);
+                                    u_vectors[k][m].Add(r_vectors[k], -gamma_vector[m - 1]);
                                     for(int j = 0; j < m - 1; j++) {
-                                        someVectors[k][m].Add(someVectors[k + 1][j], -gamma_vector[j]);
+                                        u_vectors[k][m].Add(u_vectors[k + 1][j], -gamma_vector[j]);
                                     }
                                     for(int j = m + 1; j < s; j++) {
-                                        someVectors[k][m].Add(someVectors[k][j], -gamma_vector[j]);
+                                        u_vectors[k][m].Add(u_vectors[k][j], -gamma_vector[j]);
                                     }
                                 }
                             }
-                            Matrix.MultiplyFromLeft(someVectors[n][m], someVectors[n + 1][m]);
+                            Matrix.MultiplyFromLeft(u_vectors[n][m], u_vectors[n + 1][m]);
                             // Writes the new projections straight into row m of alpha_matrix,
                             // which the later shadow-vector solves read.
-                            ScalarProductVector(someVectors[n + 1][m], p_vectors, alpha_matrix.GetRow(m));
+                            ScalarProductVector(u_vectors[n + 1][m], p_vectors, alpha_matrix.GetRow(m));
                         }
 
                         Solve(alpha_matrix, beta_vector, gamma_vector);
                         for(int m = 0; m <= n; m++) {
                             for(int k = 0; k < s; k++) {
-                                s_vectors[m].Add(someVectors[m + 1][k], -gamma_vector[k]);
+                                r_vectors[m].Add(u_vectors[m + 1][k], -gamma_vector[k]);
                             }
                         }
                         for(int m = 0; m < s; m++) {
-                            ResultVector.Add(someVectors[0][m], gamma_vector[m]);
+                            ResultVector.Add(u_vectors[0][m], gamma_vector[m]);
                         }
-                        Matrix.MultiplyFromLeft(s_vectors[n], s_vectors[n + 1]);
+                        Matrix.MultiplyFromLeft(r_vectors[n], r_vectors[n + 1]);
                     }
 
                     // Modified Gram-Schmidt on residuals r1..rl: omega_matrix holds the
@@ -244,11 +244,11 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
                     // r0. A zero tau would make a division by zero here.
                     for(int m = 1; m <= l; m++) {
                         for(int n = 1; n < m; n++) {
-                            omega_matrix[n - 1, m - 1] = s_vectors[n].ScalarProduct(s_vectors[m]) / tau_vector[n - 1];
-                            s_vectors[m].Add(s_vectors[n], -omega_matrix[n - 1, m - 1]);
+                            omega_matrix[n - 1, m - 1] = r_vectors[n].ScalarProduct(r_vectors[m]) / tau_vector[n - 1];
+                            r_vectors[m].Add(r_vectors[n], -omega_matrix[n - 1, m - 1]);
                         }
-                        tau_vector[m - 1] = s_vectors[m].ScalarProduct(s_vectors[m]);
-                        theta_vector[m - 1] = s_vectors[m].ScalarProduct(s_vectors[0]) / tau_vector[m - 1];
+                        tau_vector[m - 1] = r_vectors[m].ScalarProduct(r_vectors[m]);
+                        theta_vector[m - 1] = r_vectors[m].ScalarProduct(r_vectors[0]) / tau_vector[m - 1];
                     }
 
                     // Back substitution through the upper-triangular omega_matrix gives the
@@ -270,16 +270,16 @@ namespace WELSATRO.Analysis.Markovian.Steadystate {
 
                     // Applies the minimizer polynomial to the result, the residual and the search
                     // vectors at the same time, so r still equals b - A x.
-                    ResultVector.Add(s_vectors[0], c_vector[0]);
-                    s_vectors[0].Add(s_vectors[l], -theta_vector[l - 1]);
+                    ResultVector.Add(r_vectors[0], c_vector[0]);
+                    r_vectors[0].Add(r_vectors[l], -theta_vector[l - 1]);
                     for(int m = 0; m < s; m++) {
-                        someVectors[0][m].Add(someVectors[l][m], -c_vector[l - 1]);
+                        u_vectors[0][m].Add(u_vectors[l][m], -c_vector[l - 1]);
                     }
                     for(int n = 1; n < l; n++) {
-                        ResultVector.Add(s_vectors[n], omega_vector[n - 1]);
-                        s_vectors[0].Add(s_vectors[n], -theta_vector[n - 1]);
+                        ResultVector.Add(r_vectors[n], omega_vector[n - 1]);
+                        r_vectors[0].Add(r_vectors[n], -theta_vector[n - 1]);
                         for(int m = 0; m < s; m++) {
-                            someVectors[0][m].Add(someVectors[n][m], -c_vector[n - 1]);
+                            u_vectors[0][m].Add(u_vectors[n][m], -c_vector[n - 1]);
                         }
                     }
                 }
