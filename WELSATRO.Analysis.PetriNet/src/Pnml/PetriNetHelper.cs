@@ -169,9 +169,9 @@ namespace WELSATRO.Analysis.PetriNet.Pnml
         /// </summary>
         public static string SavePetriNetToPNML(PetriNet net, string pnmlPath)
         {
-            using (XmlTextWriter pnmlWriter = new XmlTextWriter(pnmlPath, Encoding.UTF8))
+            try
             {
-                try
+                using (XmlTextWriter pnmlWriter = new XmlTextWriter(pnmlPath, Encoding.UTF8))
                 {
                     pnmlWriter.Formatting = Formatting.Indented;
                     pnmlWriter.Indentation = 5;
@@ -221,10 +221,10 @@ namespace WELSATRO.Analysis.PetriNet.Pnml
                     pnmlWriter.WriteEndElement();
                     pnmlWriter.WriteEndElement();
                 }
-                catch (Exception e)
-                {
-                    return e.Message;
-                }
+            }
+            catch (Exception e)
+            {
+                return e.Message;
             }
 
             return null;
