@@ -74,6 +74,7 @@ namespace WELSATRO.Analysis.Tests
             {
                 Assert.Null(PetriNetHelper.SavePetriNetToPNML(net, path));
                 Assert.Equal(Describe(net), Describe(PetriNetHelper.LoadPetriNetFromFile(path)));
+                Assert.Contains("Missing", PetriNetHelper.SavePetriNetToPNML(net, Path.Combine(Path.GetTempPath(), "Missing-" + Guid.NewGuid().ToString("N"), "SpareUnit.pnml")));
             }
             finally
             {
@@ -83,7 +84,8 @@ namespace WELSATRO.Analysis.Tests
 
         /// <summary>
         /// Rates at lambda=0.02, mu=1, sigma=10 and their derivatives; d(0.1*lambda)/dlambda = 0.1.
-        /// The arcs keep weight 2 and the inhibitor flag, and a 1-partition has one place per part.
+        /// The arcs keep weight 2 and the inhibitor flag, also when converted back, and a 1-partition
+        /// has one place per part.
         /// </summary>
         [Fact]
         public void ConverterEvaluatesRatesAndDerivatives()
@@ -104,6 +106,8 @@ namespace WELSATRO.Analysis.Tests
             Assert.Equal(new[] { "pWorking" }, converted.Transitions[2].IncomingArcs.Where(a => a.IsInhibitor).Select(a => a.Source.Id));
             Assert.Equal(new[] { "pSpare" }, converted.Transitions[2].IncomingArcs.Where(a => !a.IsInhibitor).Select(a => a.Source.Id));
             Assert.Equal(new[] { "pWorking", "pSpare", "pFailed" }, Enumerable.Range(0, 3).Select(i => converter.OutputPartitions[i].Single().Id));
+            PetriNetBase.PetriNet back = Run(new WelsatroNetConverterAlgorithm { InputNet = converted, InputPartitions = converter.OutputPartitions }).OutputNet;
+            Assert.Equal(Describe(net).Where(l => l.StartsWith("arc ")).OrderBy(l => l), Describe(back).Where(l => l.StartsWith("arc ")).OrderBy(l => l));
         }
 
         [Fact]

@@ -85,14 +85,19 @@ namespace WELSATRO.Analysis.PetriNet.DecisionDiagram
                     // unique and every arc endpoint must exist.
                     var source = welsatroPlaces.Single(p => p.Id == ptArc.Source.Id);
                     var target = welsatroTransitions.Single(t => t.Id == ptArc.Target.Id);
-                    OutputNet.AddEdge(source, target, new List<Point>()).Id = arc.Id;
+                    var edge = OutputNet.AddEdge(source, target, new List<Point>());
+                    edge.Id = arc.Id;
+                    edge.Weight = arc.Weight;
+                    edge.Inhibitor = ptArc.IsInhibitor;
                 }
                 else
                 {
                     var tpArc = (ITpArc) arc;
                     var source = welsatroTransitions.Single(t => t.Id == tpArc.Source.Id);
                     var target = welsatroPlaces.Single(p => p.Id == tpArc.Target.Id);
-                    OutputNet.AddEdge(source, target, new List<Point>()).Id = arc.Id;
+                    var edge = OutputNet.AddEdge(source, target, new List<Point>());
+                    edge.Id = arc.Id;
+                    edge.Weight = arc.Weight;
                 }
             }
 
