@@ -55,6 +55,15 @@ namespace WELSATRO.Analysis.Tests
             Assert.Equal(rows.Select(r => 2 / (r[0] + 2)), rows.Select(r => r[1]), new Close(1e-9));
         }
 
+        private IWorkflow Sweep(PetriNetBase.PetriNet net, int points)
+        {
+            var rewards = net.StateRewardConfigurationCollection.Select(r => r.Map()).ToList();
+            var analysis = new AnalysisWorkflowFactory(net, WorkflowUtils.LoadConfigurationFromCSV("models/explicit-steady.csv"), rewards,
+                new List<StateBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(),
+                new List<RewardBasedRewardConfiguration>(), new Dictionary<string, HashSet<string>>());
+            return new IntervalAnalysisWorkflowFactory(net, Intervals(points), analysis, false, folder).MakeWorkflow(reporter);
+        }
+
         /// <summary>The interval sweep around the explicit steady-state analysis; afterwards the net has its own set back, unchanged. One point is From.</summary>
         [Theory]
         [InlineData(5)]
@@ -62,11 +71,7 @@ namespace WELSATRO.Analysis.Tests
         public void IntervalSweepWritesOneRowPerGridPointAndRestoresTheNet(int points)
         {
             var net = RepairableUnit(out SensitivityConfiguration current);
-            var rewards = net.StateRewardConfigurationCollection.Select(r => r.Map()).ToList();
-            var analysis = new AnalysisWorkflowFactory(net, WorkflowUtils.LoadConfigurationFromCSV("models/explicit-steady.csv"), rewards,
-                new List<StateBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(),
-                new List<RewardBasedRewardConfiguration>(), new Dictionary<string, HashSet<string>>());
-            var sweep = new IntervalAnalysisWorkflowFactory(net, Intervals(points), analysis, false, folder).MakeWorkflow(reporter);
+            var sweep = Sweep(net, points);
 
             sweep.Run(CancellationToken.None);
 
@@ -75,6 +80,21 @@ namespace WELSATRO.Analysis.Tests
             Assert.Same(current, net.CurrentSensitivityConfiguration);
             Assert.Equal(new[] { current }, net.SensitivityConfigurationCollection);
             Assert.Equal(0.1, current["lambda"]);
+        }
+
+        /// <summary>The interval sweep, cancelled: it ends as cancelled and no longer running, and the net has its own set back.</summary>
+        [Fact]
+        public void CancelledIntervalSweepStopsRunning()
+        {
+            var net = RepairableUnit(out SensitivityConfiguration current);
+            var sweep = Sweep(net, 5);
+
+            sweep.Run(new CancellationToken(true));
+
+            Assert.False(sweep.IsSuccessful);
+            Assert.Equal("CANCELED", sweep.ErrorMessage);
+            Assert.False(sweep.IsRunning);
+            Assert.Same(current, net.CurrentSensitivityConfiguration);
         }
 
         /// <summary>The symbolic interval sweep: the symbolic run once, then its expression evaluated at every grid point.</summary>

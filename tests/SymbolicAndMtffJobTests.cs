@@ -84,6 +84,11 @@ namespace WELSATRO.Analysis.Tests
 
         private static IWorkflow HighPrecision(string model, string configurationFile, string reward, params string[] sensitivities)
         {
+            return Run(HighPrecisionFactory(model, configurationFile, reward, sensitivities));
+        }
+
+        private static IWorkflowFactory HighPrecisionFactory(string model, string configurationFile, string reward, params string[] sensitivities)
+        {
             var net = PetriNetHelper.LoadPetriNetFromFile(model);
             var configuration = WorkflowUtils.LoadConfigurationFromCSV(configurationFile);
             configuration.AlgorithmType = AlgorithmType.Lu;
@@ -92,9 +97,9 @@ namespace WELSATRO.Analysis.Tests
                 configuration.Partitions = net.AssembleKPartition(1);
             }
             var rewards = net.StateRewardConfigurationCollection.Where(r => r.ConfigurationName == reward).Select(r => r.Map()).ToList();
-            return Run(new HighPrecisionAnalysisWorkflowFactory(net, configuration, rewards, new List<StateBasedRewardConfiguration>(),
+            return new HighPrecisionAnalysisWorkflowFactory(net, configuration, rewards, new List<StateBasedRewardConfiguration>(),
                 new List<EventBasedRewardConfiguration>(), new List<EventBasedRewardConfiguration>(), new List<RewardBasedRewardConfiguration>(),
-                new Dictionary<string, HashSet<string>> { { reward, new HashSet<string>(sensitivities) } }, Bits, ERounding.HalfEven));
+                new Dictionary<string, HashSet<string>> { { reward, new HashSet<string>(sensitivities) } }, Bits, ERounding.HalfEven);
         }
 
         private static IAnalysisResult Result(IWorkflow workflow, string name)
@@ -164,6 +169,19 @@ namespace WELSATRO.Analysis.Tests
             var workflow = HighPrecision(SpareUnit, "models/explicit-steady.csv", "BothFailed");
 
             Assert.Equal("NA", Result(workflow, "BothFailed_inst").ValueString);
+        }
+
+        /// <summary>High precision, cancelled: the run ends as cancelled and no longer running.</summary>
+        [Fact]
+        public void CancelledHighPrecisionRunStopsRunning()
+        {
+            IWorkflow workflow = HighPrecisionFactory(RepairableUnit, "models/explicit-steady.csv", "Availability").MakeWorkflow(new NullProgressReporter("Analysis"));
+
+            workflow.Run(new CancellationToken(true));
+
+            Assert.False(workflow.IsSuccessful);
+            Assert.Equal("CANCELED", workflow.ErrorMessage);
+            Assert.False(workflow.IsRunning);
         }
 
         /// <summary>Symbolic steady state: the double and the high-precision factory, each on both state spaces.</summary>

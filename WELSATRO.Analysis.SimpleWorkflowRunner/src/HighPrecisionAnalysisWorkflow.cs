@@ -267,7 +267,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
         /// When dispose is false, the buffer provider is left undisposed, so vectors and matrices
         /// handed out by it stay usable after Run returns. Every early return goes through
         /// ReportCompletion first, so IsRunning and IsSuccessful are set on all successful exits.
-        /// The failure paths set IsSuccessful to false but leave IsRunning untouched.
+        /// The failure paths set IsRunning and IsSuccessful to false.
         /// </summary>
         public void Run(CancellationToken cancellationToken, bool dispose)
         {
@@ -1137,6 +1137,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                 MemoryData.Summary = Process.GetCurrentProcess().PeakWorkingSet64;
                 progressReporter.ReportCancellation(TimeData.Summary);
                 stopwatch.Stop();
+                IsRunning = false;
                 IsSuccessful = false;
                 ErrorMessage = "CANCELED";
                 CompletionTimeInMilliseconds = stopwatch.ElapsedMilliseconds;
@@ -1156,6 +1157,7 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner
                 progressReporter.ReportMessage(ReportMessageLevel.Error, ex.Message, new object[0]);
                 progressReporter.ReportFailure(TimeData.Summary);
                 stopwatch.Stop();
+                IsRunning = false;
                 IsSuccessful = false;
                 ErrorMessage = ex.Message;
                 CompletionTimeInMilliseconds = stopwatch.ElapsedMilliseconds;

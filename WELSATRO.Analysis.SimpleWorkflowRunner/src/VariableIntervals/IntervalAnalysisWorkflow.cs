@@ -177,9 +177,11 @@ namespace WELSATRO.Analysis.SimpleWorkflowRunner.VariableIntervals {
                 CompletionTimeInMilliseconds = watch.ElapsedMilliseconds;
 
             } catch (OperationCanceledException) {
+                IsRunning = false;
                 IsSuccessful = false;
                 ErrorMessage = "CANCELED";
             } catch (Exception ex) {
+                IsRunning = false;
                 IsSuccessful = false;
                 ErrorMessage = ex.Message;
             } finally {
